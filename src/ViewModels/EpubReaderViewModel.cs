@@ -220,13 +220,13 @@ public sealed partial class EpubReaderViewModel : ViewModelBase, IDisposable
 
     // ---- Navegación ----
 
-    public void GoToChapter(int index, bool goToLastPage = false)
+    public void GoToChapter(int index, bool goToLastPage = false, bool persist = true)
     {
         if (TotalChapters == 0) return;
         var target = Math.Clamp(index, 0, TotalChapters - 1);
         LoadChapter(target, goToLastPage);
         // Only user navigation saves progress; the initial load from the constructor does not.
-        ScheduleSaveProgress();
+        if (persist) ScheduleSaveProgress();
     }
 
     public void GoToTocItem(EpubTocItem? item)

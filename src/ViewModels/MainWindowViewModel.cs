@@ -133,7 +133,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             ThemeApplyRequested?.Invoke(theme);
             ActiveTab?.Reader?.ApplyReaderBackground();
         };
-        SettingsVm.LibraryCardScaleChanged += idx => Library.SetCardScaleIndex(idx, save: false);
+        SettingsVm.LibraryCardScaleChanged += idx => Library.SetCardScaleIndex(idx, persist: false);
         Library.CardScaleChanged += () => SettingsVm.LoadFromAppSettings();
         SettingsVm.NightFilterChanged += UpdateNightOverlay;
         ExportVm.ShowNotification = ShowAlert;
@@ -384,7 +384,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var nextPath = ComicSourceHelpers.FindSiblingComic(reader.ComicPath, delta);
         if (string.IsNullOrEmpty(nextPath))
         {
-            reader.ShowHud(_loc[delta > 0 ? "hud.noNextComic" : "hud.noPrevComic"], isAlert: true);
+            reader.ShowHud(_loc[delta > 0 ? "hud.noNextComic" : "hud.noPrevComic"], force: true);
             return;
         }
 
@@ -496,7 +496,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             : (_settings.ContinuePrevious == ContinueBehavior.Auto) ? Math.Clamp(savedPage, 0, source.Pages.Count - 1) : 0;
 
         var reader = new ReaderViewModel(source, _imgProc, _libraryRepo, _thumbCacheRepo, _settings, _loc, imgSettings, startPage,
-            onSessionPersist: PersistSession);
+            onSessionChanged: PersistSession);
         reader.ExportRequested += () =>
         {
             // Resolves the reader at event time from the active tab, not the one captured here.
@@ -577,7 +577,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 ? Math.Clamp(savedPage, 0, Math.Max(0, book.Chapters.Count - 1))
                 : 0;
 
-        var reader = new EpubReaderViewModel(book, _libraryRepo, _settingsRepo, _settings, _loc, startChapter, onSessionPersist: PersistSession);
+        var reader = new EpubReaderViewModel(book, _libraryRepo, _settingsRepo, _settings, _loc, startChapter, onSessionChanged: PersistSession);
         reader.SettingsRequested += () => SettingsVm.Toggle();
         reader.HelpRequested += () => HelpVm.Open();
         reader.FullscreenRequested += ToggleFullscreen;
@@ -646,7 +646,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var next = ComicSourceHelpers.FindSiblingComic(reader.ComicPath, delta);
         if (next == null)
         {
-            reader.ShowHud(_loc[delta > 0 ? "hud.noNextComic" : "hud.noPrevComic"], isAlert: true);
+            reader.ShowHud(_loc[delta > 0 ? "hud.noNextComic" : "hud.noPrevComic"], force: true);
             return;
         }
 
@@ -728,9 +728,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         BarsHidden = !BarsHidden;
         ActiveTab?.Reader?.SetWindowVisualState(IsFullscreen, BarsHidden);
-        ActiveTab?.Reader?.ShowHud(_loc[BarsHidden ? "hud.barsHidden" : "hud.barsShown"], isAlert: true);
+        ActiveTab?.Reader?.ShowHud(_loc[BarsHidden ? "hud.barsHidden" : "hud.barsShown"], force: true);
         ActiveTab?.EpubReader?.SetWindowVisualState(IsFullscreen, BarsHidden);
-        ActiveTab?.EpubReader?.ShowHud(_loc[BarsHidden ? "hud.barsHidden" : "hud.barsShown"], isAlert: true);
+        ActiveTab?.EpubReader?.ShowHud(_loc[BarsHidden ? "hud.barsHidden" : "hud.barsShown"], force: true);
     }
 
     public void ReturnActiveTabToLibrary()

@@ -6,6 +6,7 @@ using SolnoLix.Data;
 using SolnoLix.Models;
 using SolnoLix.Services;
 using SolnoLix.Services.Epub;
+using LanguageChoice = SolnoLix.Services.LanguageOption;
 
 namespace SolnoLix.ViewModels;
 

@@ -299,7 +299,7 @@ public static partial class EpubHtmlParser
         };
         var effectiveFont = fontSize * scale;
         var charWidth = effectiveFont * 0.52;
-        var indent = block.Kind is EpubBlockKind.BlockQuote or EpubBlockKind.ListItem ? 24 : 0;
+        var indent = block.Kind is EpubBlockKind.Quote or EpubBlockKind.ListItem ? 24 : 0;
         var charsPerLine = Math.Max(18, (int)((usableWidth - indent) / charWidth));
         var totalChars = 0;
         foreach (var span in block.Inlines)
@@ -387,7 +387,7 @@ public static partial class EpubHtmlParser
             var trimmed = TrimInlines(pendingInlines);
             if (trimmed.Count > 0)
             {
-                blocks.Add(new EpubContentBlock(inQuote ? EpubBlockKind.BlockQuote : EpubBlockKind.Paragraph, trimmed));
+                blocks.Add(new EpubContentBlock(inQuote ? EpubBlockKind.Quote : EpubBlockKind.Paragraph, trimmed));
             }
 
             pendingInlines.Clear();
@@ -476,7 +476,7 @@ public static partial class EpubHtmlParser
                     if (paraInlines.Count > 0)
                     {
                         blocks.Add(new EpubContentBlock(
-                            inQuote ? EpubBlockKind.BlockQuote : EpubBlockKind.Paragraph,
+                            inQuote ? EpubBlockKind.Quote : EpubBlockKind.Paragraph,
                             paraInlines));
                     }
 

@@ -148,14 +148,14 @@ public static partial class Fb2Parser
         var bookTitle = !string.IsNullOrWhiteSpace(metadata.Title) ? metadata.Title! : baseName;
 
         return EpubBook.CreatePrebuilt(
-            sourcePath: filePath,
+            filePath: filePath,
             title: bookTitle,
             metadata: metadata,
-            coverImageBytes: coverBytes,
+            coverBytes: coverBytes,
             chapters: chapterInfos,
-            tocItems: tocItems,
-            contents: contents,
-            resourceProvider: id =>
+            toc: tocItems,
+            chapterBlocks: contents,
+            resourceResolver: id =>
             {
                 var clean = id.Trim().TrimStart('#');
                 return binaries.TryGetValue(clean, out var b) ? b : null;

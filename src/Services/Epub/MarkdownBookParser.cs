@@ -124,8 +124,8 @@ public static partial class MarkdownBookParser
         var meta = new ComicMetadata { Title = bookTitle };
         return EpubBook.CreatePrebuilt(
             filePath: filePath, title: bookTitle, metadata: meta, coverBytes: null,
-            chapters: chapters, toc: toc, blocks: chapterBlocks,
-            imageResolver: relPath => ResolveLocalImage(baseDir, relPath));
+            chapters: chapters, toc: toc, chapterBlocks: chapterBlocks,
+            resourceResolver: relPath => ResolveLocalImage(baseDir, relPath));
     }
 
     /// <summary>
@@ -251,7 +251,7 @@ public static partial class MarkdownBookParser
                 // Remote images and empty sources produce no block, but the line is still
                 // consumed.
                 if (string.IsNullOrEmpty(src) || src.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || src.StartsWith("https://", StringComparison.OrdinalIgnoreCase)) { i++; continue; }
-                output.Add((new EpubContentBlock(EpubBlockKind.Image, Array.Empty<EpubInlineSpan>(), imagePath: src, imageAlt: string.IsNullOrEmpty(alt) ? null : alt), 0, ""));
+                output.Add((new EpubContentBlock(EpubBlockKind.Image, Array.Empty<EpubInlineSpan>(), ImagePath: src, AltText: string.IsNullOrEmpty(alt) ? null : alt), 0, ""));
                 i++;
                 continue;
             }

@@ -116,7 +116,7 @@ public static partial class TextBookParser
             coverBytes: null,
             chapters: chapters,
             toc: toc,
-            blocks: chapterBlocks);
+            chapterBlocks: chapterBlocks);
     }
 
     // Convierte cada párrafo del .txt en un bloque de lectura, reconociendo

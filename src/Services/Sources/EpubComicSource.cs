@@ -41,11 +41,11 @@ public sealed class EpubComicSource : IComicSource
         {
             var normalized = ComicSourceHelpers.NormalizeRelativePath(_entries[i]);
             pages.Add(new ComicPage(
-                index: i,
-                fileName: ComicSourceHelpers.GetFileName(normalized),
-                folder: ComicSourceHelpers.GetFolder(normalized),
-                relativePath: normalized,
-                entryKey: _entries[i]));
+                Index: i,
+                Name: ComicSourceHelpers.GetFileName(normalized),
+                Folder: ComicSourceHelpers.GetFolder(normalized),
+                RelativePath: normalized,
+                EntryKey: _entries[i]));
         }
         Pages = pages;
         Chapters = ComicSourceHelpers.BuildChapters(Pages);

@@ -52,11 +52,11 @@ public sealed class FolderComicSource : IComicSource
         {
             var (full, rel) = files[i];
             pages.Add(new ComicPage(
-                index: i,
-                fileName: ComicSourceHelpers.GetFileName(rel),
-                relativePath: rel,
-                folder: ComicSourceHelpers.GetFolder(rel),
-                entryKey: full));
+                Index: i,
+                Name: ComicSourceHelpers.GetFileName(rel),
+                RelativePath: rel,
+                Folder: ComicSourceHelpers.GetFolder(rel),
+                EntryKey: full));
         }
 
         Pages = pages;
