@@ -16,7 +16,8 @@ public sealed class SevenZipComicSource : SharpCompressComicSource
     }
 
     /// <summary>
-    /// Opens a generic non-seekable stream (SharpCompress auto-detects the archive format).
+    /// Reads the archive forward from its own stream. ReaderFactory has no 7z reader, so the entries
+    /// come from the archive's own forward extraction.
     /// </summary>
-    protected override IReader OpenSequentialReader(Stream stream) => ReaderFactory.OpenReader(stream);
+    protected override IReader OpenSequentialReader(Stream stream) => SevenZipArchive.OpenArchive(stream).ExtractAllEntries();
 }
