@@ -121,7 +121,7 @@ public class App : Application
         return null;
     }
 
-    private static void ConfigureServices(IServiceCollection services)
+    internal static void ConfigureServices(IServiceCollection services)
     {
         services.AddSingleton<AppDatabase>();
         services.AddSingleton<SettingsRepository>();

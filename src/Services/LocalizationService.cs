@@ -90,6 +90,30 @@ public sealed class LocalizationService : INotifyPropertyChanged
     /// <summary>Indexer used by XAML bindings ({Binding Loc[key]}).</summary>
     public string this[string key] => Translate(key);
 
+    /// <summary>Typed texts for compiled bindings; SetLanguage's empty name refreshes them all.</summary>
+    public string MinimizeLabel => this["window.minimize"];
+    public string MaximizeLabel => this["window.maximize"];
+    public string CommonClose => this["common.close"];
+    public string NewTabLabel => this["tabs.new"];
+    public string ContinueYesLabel => this["continue.yes"];
+    public string ContinueNoLabel => this["continue.no"];
+    public string AdjacentContinueLabel => this["adjacent.continue"];
+    public string AdjacentCancelLabel => this["adjacent.cancel"];
+    public string LibrarySearch => this["library.search"];
+    public string SortTitle => this["sort.title"];
+    public string SortRecent => this["sort.recent"];
+    public string SortName => this["sort.name"];
+    public string SortProgress => this["sort.progress"];
+    public string FileOpen => this["file.open"];
+    public string OpenFolder => this["file.openFolder"];
+    public string SettingsTooltip => this["settings.tooltip"];
+    public string HelpTooltip => this["help.tooltip"];
+    public string ThemeToggle => this["theme.toggle"];
+    public string EmptyHint => this["library.emptyHint"];
+    public string OpenEllipsis => this["file.openEllipsis"];
+    public string ShowInFolder => this["library.showInFolder"];
+    public string Remove => this["library.remove"];
+
     /// <summary>
     /// Stores the setting, resolves "auto" from the OS locale (falling back to "en"),
     /// and raises change notifications for the indexer and the current language.

@@ -6,7 +6,6 @@ using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
-using SolnoLix.Localization;
 using SolnoLix.Models;
 using SolnoLix.Services.Sources;
 using SolnoLix.ViewModels;

@@ -2,13 +2,21 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(SolnoLix.Tests.TestApp))]
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 namespace SolnoLix.Tests;
 
-/// <summary>Avalonia's headless platform with Skia drawing, for the tests that need bitmaps or views.</summary>
+/// <summary>
+/// The program's own App on Avalonia's headless platform with Skia drawing. The config folder points
+/// at a temporary directory first, so the database App opens is a test one.
+/// </summary>
 public static class TestApp
 {
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<Application>()
-        .UseSkia()
-        .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    public static AppBuilder BuildAvaloniaApp()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("solnolix-config-").FullName);
+        return AppBuilder.Configure<App>()
+            .UseSkia()
+            .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+    }
 }
