@@ -352,7 +352,7 @@ public sealed class ImageProcessingService
     }
 
     // 3x3 sharpen kernel "0,-z,0,-z,1+4z,-z,0,-z,0"; edge pixels are clamped to the border.
-    private static SKBitmap ApplyConvolveSharp(SKBitmap src, int sharpLevel)
+    internal static SKBitmap ApplyConvolveSharp(SKBitmap src, int sharpLevel)
     {
         int w = src.Width;
         int h = src.Height;
