@@ -3,6 +3,7 @@ using System.Linq;
 using System.Windows.Input;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
@@ -18,6 +19,25 @@ namespace SolnoLix.Views;
 
 public partial class EpubReaderView : UserControl
 {
+    public EpubReaderView()
+    {
+        InitializeComponent();
+        // The bars in fullscreen hide a moment after the pointer leaves their edge.
+        _topHideTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1200) };
+        _topHideTimer.Tick += HideTimerShowTick;
+        _bottomHideTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1200) };
+        _bottomHideTimer.Tick += HideTimerHideTick;
+        DataContextChanged += OnDataContextChanged;
+        // SelectableTextBlock and JustifiedParagraphControl handle the press, so the tap zones
+        // listen to handled events too.
+        PaginatedArea.AddHandler(PointerPressedEvent, PaginatedArea_PointerPressed, handledEventsToo: true);
+        PaginatedArea.AddHandler(PointerReleasedEvent, PaginatedArea_PointerReleased, handledEventsToo: true);
+        PaginatedArea.AddHandler(PointerWheelChangedEvent, PaginatedArea_PointerWheelChanged, handledEventsToo: true);
+        TocTree.ItemTemplate = new FuncTreeDataTemplate<EpubTocItem>(
+            (_, _) => (Control)TextBlockBuilders.BuildStyledTextBlock(null!), item => item.Children);
+        FontCombo.ItemTemplate = new FuncDataTemplate<EpubFontChoice>((_, _) => (Control)TextBlockBuilders.BuildPlainTextBlock(null!));
+    }
+
     private void HideTimerShowTick(object? sender, EventArgs e)
     {
         OnHideTimerTick(true);

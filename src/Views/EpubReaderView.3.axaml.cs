@@ -24,7 +24,7 @@ public partial class EpubReaderView : UserControl
       textBlock.TextTrimming = TextTrimming.CharacterEllipsis;
       textBlock.FontSize = 12.5;
       textBlock.Padding = new Thickness(2, 3, 2, 3);
-      textBlock.Bind(TextBlock.FontWeightProperty, new Binding("IsActive") { Converter = ObjectConverters.IsNotNull });
+      textBlock.Bind(TextBlock.FontWeightProperty, new Binding("IsActive") { Converter = new FuncValueConverter<bool, FontWeight>(active => active ? FontWeight.Bold : FontWeight.Normal) });
       // Bound as a dynamic resource so the text colour follows theme changes rather than keeping
       // the brush found at creation.
       textBlock.Bind(TextBlock.ForegroundProperty, new DynamicResourceExtension("TextPrimaryBrush"));
