@@ -15,16 +15,12 @@ public sealed class TestData : IDisposable
 
     public string DbPath => System.IO.Path.Combine(Dir, "test.db");
 
-    /// <summary>Page n is (20 + n) px wide, so a decoded page tells which one it is.</summary>
-    public static byte[] Png(int n, SKColor? color = null)
+    /// <summary>Page n is (20 + n) px wide and (40n, 120, 40n) in colour, so a decoded or drawn page tells which one it is.</summary>
+    public static byte[] Png(int n)
     {
         using var bmp = new SKBitmap(20 + n, 30);
         using (var canvas = new SKCanvas(bmp))
-        {
-            canvas.Clear(color ?? new SKColor((byte)(n * 40), 120, 200));
-            using var paint = new SKPaint { Color = SKColors.Black };
-            canvas.DrawRect(4, 4, 8, 8, paint);
-        }
+            canvas.Clear(new SKColor((byte)(n * 40), 120, (byte)(n * 40)));
         using var img = SKImage.FromBitmap(bmp);
         return img.Encode(SKEncodedImageFormat.Png, 100).ToArray();
     }

@@ -1,0 +1,152 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Microsoft.Extensions.DependencyInjection;
+using SolnoLix.Controls;
+using SolnoLix.Models;
+using SolnoLix.ViewModels;
+using SolnoLix.Views;
+using Xunit;
+using static SolnoLix.Tests.ViewTestHelpers;
+
+namespace SolnoLix.Tests;
+
+public class ReaderViewTests : IDisposable
+{
+    private readonly TestData _data = new();
+    private readonly IServiceProvider _services;
+    private readonly MainWindowViewModel _vm;
+
+    public ReaderViewTests()
+    {
+        _services = Host.Build(_data);
+        _vm = _services.GetRequiredService<MainWindowViewModel>();
+    }
+
+    public void Dispose() => _data.Dispose();
+
+    /// <summary>Five pages in two folders; page n is (20 + n) px wide and has its own grey.</summary>
+    private static readonly (string, int)[] FivePages = { ("a/p1.png", 1), ("a/p2.png", 2), ("b/p3.png", 3), ("b/p4.png", 4), ("b/p5.png", 5) };
+
+    private async Task<ReaderViewModel> Open(string name = "five.cbz")
+    {
+        Assert.True(await _vm.OpenComicAsync(_data.Cbz(name, FivePages)));
+        return _vm.ActiveTab!.Reader!;
+    }
+
+    private static (int, int?) Shown(ReaderViewModel reader) => (reader.LeftBitmap!.Width, reader.RightBitmap?.Width);
+
+    [AvaloniaFact]
+    public async Task The_view_draws_the_page_and_follows_thumbnails_chapters_and_next()
+    {
+        var window = ShowMainWindow(_services);
+        var reader = await Open();
+        Settle();
+        var view = window.Find<ReaderView>();
+        var page = view.Find<ScrollViewer>(s => s.Content is ComicPageControl);
+
+        Assert.Equal((40, 120, 40), ColorAt(window, page));
+
+        reader.NextPage();
+        await Until(() => reader.LeftBitmap?.Width == 22);
+        Assert.Equal((80, 120, 80), ColorAt(window, page));
+
+        reader.ToggleThumbs();
+        Settle();
+        window.Click(view.Find<Border>(b => b.Classes.Contains("thumb-card") && b.DataContext is ThumbnailItemViewModel { Index: 3 }));
+        Assert.Equal(3, reader.CurrentIndex);
+
+        view.Find<Expander>().IsExpanded = true;
+        Settle();
+        window.Click(view.Find<Button>(b => b.DataContext is ChapterItemViewModel { DisplayName: "b" }));
+        Assert.Equal(2, reader.CurrentIndex);
+        await Until(() => reader.LeftBitmap?.Width == 23);
+        Assert.Equal((120, 120, 120), ColorAt(window, page));
+
+        Assert.False(view.TryCancelProgressScrub());
+    }
+
+    [AvaloniaFact]
+    public async Task Double_pages_pair_after_the_cover_and_swap_in_manga_order()
+    {
+        var settings = _services.GetRequiredService<AppSettings>();
+        var reader = await Open();
+        reader.SetViewModeCommand.Execute("Double");
+
+        reader.GoToPage(0);
+        await Until(() => reader.LeftBitmap?.Width == 21);
+        Assert.Equal((21, (int?)null), Shown(reader));
+
+        reader.GoToPage(2);
+        await Until(() => reader.LeftBitmap?.Width == 22);
+        Assert.Equal((22, (int?)23), Shown(reader));
+
+        reader.ToggleManga();
+        await Until(() => reader.LeftBitmap?.Width == 23);
+        Assert.Equal((23, (int?)22), Shown(reader));
+
+        reader.ToggleManga();
+        settings.DoubleCoverOffset = false;
+        reader.GoToPage(0);
+        await Until(() => reader.RightBitmap?.Width == 22);
+        Assert.Equal((21, (int?)22), Shown(reader));
+
+        reader.NextPage();
+        await Until(() => reader.LeftBitmap?.Width == 23);
+        Assert.Equal((23, (int?)24), Shown(reader));
+    }
+
+    [AvaloniaFact]
+    public async Task The_last_page_offers_the_next_comic_in_the_folder()
+    {
+        _services.GetRequiredService<AppSettings>().EndOfComicAction = EndOfComicBehavior.Ask;
+        _data.Cbz("six.cbz", FivePages);
+        var reader = await Open();
+        reader.LastPage();
+        await Until(() => reader.LeftBitmap?.Width == 25);
+
+        reader.NextPage();
+
+        Assert.Equal(4, reader.CurrentIndex);
+        Assert.True(_vm.IsAdjacentComicDialogOpen);
+        Assert.Equal("six.cbz", _vm.AdjacentComicName);
+
+        _vm.CancelAdjacentComicCommand.Execute(null);
+        reader.FirstPage();
+        reader.PrevPage();
+        Assert.False(_vm.IsAdjacentComicDialogOpen);
+        Assert.Equal(0, reader.CurrentIndex);
+    }
+
+    [AvaloniaFact]
+    public async Task Double_mode_reaches_the_end_when_the_last_page_is_on_the_right()
+    {
+        _services.GetRequiredService<AppSettings>().EndOfComicAction = EndOfComicBehavior.Ask;
+        _data.Cbz("six.cbz", FivePages);
+        _services.GetRequiredService<AppSettings>().DoubleCoverOffset = true;
+        var reader = await Open();
+        reader.SetViewModeCommand.Execute("Double");
+        reader.GoToPage(3);
+        await Until(() => reader.RightBitmap?.Width == 25);
+
+        reader.NextPage();
+
+        Assert.Equal(3, reader.CurrentIndex);
+        Assert.True(_vm.IsAdjacentComicDialogOpen);
+    }
+
+    [AvaloniaFact]
+    public async Task Webtoon_loads_the_pages_from_the_one_in_view()
+    {
+        Assert.True(await _vm.OpenComicAsync(_data.Cbz("long.cbz", Enumerable.Range(1, 12).Select(n => ($"p{n}.png", n)))));
+        var reader = _vm.ActiveTab!.Reader!;
+        reader.SetViewModeCommand.Execute("Webtoon");
+        await Until(() => reader.WebtoonPages[4].PageBitmap != null);
+
+        reader.EnsureWebtoonRangeLoaded(7, ahead: 1);
+
+        await Until(() => reader.WebtoonPages[7].PageBitmap != null && reader.WebtoonPages[8].PageBitmap != null);
+        Assert.Equal(28, reader.WebtoonPages[7].PageBitmap!.PixelSize.Width);
+        Assert.Null(reader.WebtoonPages[5].PageBitmap);
+        Assert.Null(reader.WebtoonPages[9].PageBitmap);
+    }
+}
