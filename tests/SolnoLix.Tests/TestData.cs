@@ -106,9 +106,10 @@ public sealed class TestData : IDisposable
 
     /// <summary>
     /// An EPUB 3 with a nav document and two chapters. With images, each chapter is one page
-    /// picture and the book reads as a comic; without, it is text.
+    /// picture and the book reads as a comic; without, it is text, the first chapter lengthened by
+    /// the extra paragraphs.
     /// </summary>
-    public string Epub(string name = "book.epub", bool images = false, string? secondChapterText = null)
+    public string Epub(string name = "book.epub", bool images = false, int extraParagraphs = 0)
     {
         var path = At(name);
         using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
@@ -135,8 +136,10 @@ public sealed class TestData : IDisposable
         }
         else
         {
-            Write(zip, "OEBPS/c1.xhtml", Encoding.UTF8.GetBytes(Xhtml("<h1>First Chapter</h1><p>It was a <b>dark</b> night.</p>")));
-            Write(zip, "OEBPS/c2.xhtml", Encoding.UTF8.GetBytes(Xhtml("<h1>Second Chapter</h1><p>" + (secondChapterText ?? "Morning came.") + "</p>")));
+            var extra = string.Concat(Enumerable.Range(1, extraParagraphs).Select(i =>
+                $"<p>Paragraph {i} goes on about the road, the rain and the long night that would not end before morning.</p>"));
+            Write(zip, "OEBPS/c1.xhtml", Encoding.UTF8.GetBytes(Xhtml("<h1>First Chapter</h1><p>It was a <b>dark</b> night.</p>" + extra)));
+            Write(zip, "OEBPS/c2.xhtml", Encoding.UTF8.GetBytes(Xhtml("<h1>Second Chapter</h1><p>Morning came.</p>")));
         }
         return path;
     }
