@@ -267,6 +267,8 @@ public sealed partial class SettingsViewModel : ViewModelBase
         NotifyTabSelectionChanged();
     }
 
+    partial void OnSelectedTabIndexChanged(int value) => NotifyTabSelectionChanged();
+
     private void NotifyTabSelectionChanged()
     {
         OnPropertyChanged(nameof(IsComicTabSelected));

@@ -49,11 +49,11 @@ public sealed partial class TabViewModel : ViewModelBase, IDisposable
         _loc = loc;
         _title = loc["tabs.library"];
         _toolTipText = loc["tabs.library"];
-        // Language changes retitle every tab that is not in comic reader mode; a comic tab keeps
-        // its comic title.
+        // Language changes retitle every tab that shows the library; a reader tab keeps its
+        // comic or book title.
         _loc.PropertyChanged += (_, _) =>
         {
-            if (!IsReaderMode)
+            if (!IsAnyReaderMode)
             {
                 Title = _loc["tabs.library"];
                 ToolTipText = _loc["tabs.library"];
