@@ -6,6 +6,7 @@ using Avalonia.Threading;
 using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using SkiaSharp;
+using SolnoLix.Models;
 using SolnoLix.Services;
 using SolnoLix.Services.Sources;
 using SolnoLix.ViewModels;
@@ -83,6 +84,10 @@ public class DialogTests : IDisposable
     [AvaloniaFact]
     public async Task Both_dialogs_show_and_F1_opens_help_on_its_tab()
     {
+        // The last export's size, which the dialog's hidden size box must not overwrite.
+        var settings = _services.GetRequiredService<AppSettings>();
+        settings.ExportScaleMode = "percent";
+        settings.ExportScaleValue = 50;
         var window = ShowMainWindow(_services);
         _services.GetRequiredService<LocalizationService>().SetLanguage("en");
 
@@ -108,5 +113,7 @@ public class DialogTests : IDisposable
         var export = window.Find<ExportDialog>();
         Assert.True(export.IsEffectivelyVisible);
         Assert.Contains(export.GetVisualDescendants().OfType<TextBlock>(), t => t.IsEffectivelyVisible && t.Text == "0 / 3");
+        Assert.Equal(50, _vm.ExportVm.ScaleValue);
+        Assert.Equal(50, export.Find<NumericUpDown>().Value);
     }
 }
