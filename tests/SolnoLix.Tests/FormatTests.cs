@@ -62,6 +62,7 @@ public class FormatTests : IDisposable
     [Theory]
     [InlineData("epub", "First Chapter", "Second Chapter")]
     [InlineData("fb2", "First Chapter", "Second Chapter")]
+    [InlineData("fb2.zip", "First Chapter", "Second Chapter")]
     [InlineData("md", "First Chapter", "Second Chapter")]
     [InlineData("txt", "Chapter 1", "Chapter 2")]
     public void Ebook_opens_with_chapters_text_and_contents(string kind, string first, string second)
@@ -70,6 +71,7 @@ public class FormatTests : IDisposable
         {
             "epub" => _data.Epub(),
             "fb2" => _data.Fb2(),
+            "fb2.zip" => _data.Fb2Zip(),
             "md" => _data.Markdown(),
             _ => _data.Text(),
         };

@@ -135,6 +135,35 @@ public class ReaderViewTests : IDisposable
     }
 
     [AvaloniaFact]
+    public async Task Reopening_asks_to_continue_or_resumes_by_the_setting()
+    {
+        var settings = _services.GetRequiredService<AppSettings>();
+        var path = _data.Cbz("five.cbz", FivePages);
+        await _vm.OpenComicAsync(path);
+        _vm.ActiveTab!.Reader!.GoToPage(3);
+        _vm.ReturnActiveTabToLibrary();
+
+        settings.ContinuePrevious = ContinueBehavior.Ask;
+        await _vm.OpenComicAsync(path);
+        Assert.True(_vm.IsContinueDialogOpen);
+        Assert.Equal(0, _vm.ActiveTab!.Reader!.CurrentIndex);
+        _vm.ContinueFromSavedCommand.Execute(null);
+        Assert.Equal(3, _vm.ActiveTab.Reader.CurrentIndex);
+        _vm.ReturnActiveTabToLibrary();
+
+        settings.ContinuePrevious = ContinueBehavior.Auto;
+        await _vm.OpenComicAsync(path);
+        Assert.False(_vm.IsContinueDialogOpen);
+        Assert.Equal(3, _vm.ActiveTab.Reader!.CurrentIndex);
+        _vm.ReturnActiveTabToLibrary();
+
+        settings.ContinuePrevious = ContinueBehavior.Begin;
+        await _vm.OpenComicAsync(path);
+        Assert.False(_vm.IsContinueDialogOpen);
+        Assert.Equal(0, _vm.ActiveTab.Reader!.CurrentIndex);
+    }
+
+    [AvaloniaFact]
     public async Task Webtoon_loads_the_pages_from_the_one_in_view()
     {
         Assert.True(await _vm.OpenComicAsync(_data.Cbz("long.cbz", Enumerable.Range(1, 12).Select(n => ($"p{n}.png", n)))));

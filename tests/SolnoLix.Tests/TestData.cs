@@ -159,6 +159,14 @@ public sealed class TestData : IDisposable
         return path;
     }
 
+    public string Fb2Zip()
+    {
+        var path = At("book.fb2.zip");
+        using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
+        zip.CreateEntryFromFile(Fb2(), "book.fb2");
+        return path;
+    }
+
     public string Markdown()
     {
         var path = At("book.md");
