@@ -7,15 +7,16 @@ using Avalonia.Headless;
 namespace SolnoLix.Tests;
 
 /// <summary>
-/// The program's own App on Avalonia's headless platform with Skia drawing. The config folder points
-/// at a temporary directory first, so the database App opens is a test one.
+/// The program's own App, built as Program builds it, on Avalonia's headless platform with Skia
+/// drawing. The config folder points at a temporary directory first, so the database App opens is
+/// a test one.
 /// </summary>
 public static class TestApp
 {
     public static AppBuilder BuildAvaloniaApp()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateTempSubdirectory("solnolix-config-").FullName);
-        return AppBuilder.Configure<App>()
+        return Program.BuildAvaloniaApp()
             .UseSkia()
             .UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
     }
