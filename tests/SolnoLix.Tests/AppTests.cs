@@ -12,27 +12,8 @@ using Xunit;
 
 namespace SolnoLix.Tests;
 
-public class AppTests : IDisposable
+public class AppTests : ProgramTest
 {
-    private readonly TestData _data = new();
-    private readonly IServiceProvider _services;
-    private readonly MainWindowViewModel _vm;
-
-    public AppTests()
-    {
-        _services = Host.Build(_data);
-        _vm = _services.GetRequiredService<MainWindowViewModel>();
-    }
-
-    public void Dispose() => _data.Dispose();
-
-    private MainWindow ShowWindow()
-    {
-        var window = new MainWindow(_vm, _services.GetRequiredService<AppSettings>());
-        window.Show();
-        return window;
-    }
-
     private static List<string> CardTitles(Window window) =>
         window.GetVisualDescendants().OfType<Border>().Where(b => b.Classes.Contains("lib-card"))
             .Select(b => ((LibraryCardViewModel)b.DataContext!).Title).ToList();
@@ -40,7 +21,7 @@ public class AppTests : IDisposable
     [AvaloniaFact]
     public void Main_window_shows_the_library_on_an_empty_tab()
     {
-        var window = ShowWindow();
+        var window = ViewTestHelpers.ShowMainWindow(_services);
 
         var library = window.GetVisualDescendants().OfType<LibraryView>().Single();
         Assert.True(library.IsEffectivelyVisible);
@@ -51,7 +32,7 @@ public class AppTests : IDisposable
     [AvaloniaFact]
     public async Task Library_lists_searches_sorts_and_removes_cards()
     {
-        var window = ShowWindow();
+        var window = ViewTestHelpers.ShowMainWindow(_services);
         var beta = _data.Cbz("beta.cbz");
         var alpha = _data.Cbz("Alpha 2.cbz");
         var alpha10 = _data.Cbz("Alpha 10.cbz");

@@ -16,20 +16,8 @@ using static SolnoLix.Tests.ViewTestHelpers;
 
 namespace SolnoLix.Tests;
 
-public class DialogTests : IDisposable
+public class DialogTests : ProgramTest
 {
-    private readonly TestData _data = new();
-    private readonly IServiceProvider _services;
-    private readonly MainWindowViewModel _vm;
-
-    public DialogTests()
-    {
-        _services = Host.Build(_data);
-        _vm = _services.GetRequiredService<MainWindowViewModel>();
-    }
-
-    public void Dispose() => _data.Dispose();
-
     [AvaloniaFact]
     public async Task Export_writes_every_page_at_the_chosen_scale_and_format()
     {

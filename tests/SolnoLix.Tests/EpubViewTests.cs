@@ -17,20 +17,8 @@ using static SolnoLix.Tests.ViewTestHelpers;
 
 namespace SolnoLix.Tests;
 
-public class EpubViewTests : IDisposable
+public class EpubViewTests : ProgramTest
 {
-    private readonly TestData _data = new();
-    private readonly IServiceProvider _services;
-    private readonly MainWindowViewModel _vm;
-
-    public EpubViewTests()
-    {
-        _services = Host.Build(_data);
-        _vm = _services.GetRequiredService<MainWindowViewModel>();
-    }
-
-    public void Dispose() => _data.Dispose();
-
     private async Task<(Window, EpubReaderView, EpubReaderViewModel)> Open(int extraParagraphs = 0)
     {
         var window = ShowMainWindow(_services);

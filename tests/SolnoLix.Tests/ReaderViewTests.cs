@@ -10,20 +10,8 @@ using static SolnoLix.Tests.ViewTestHelpers;
 
 namespace SolnoLix.Tests;
 
-public class ReaderViewTests : IDisposable
+public class ReaderViewTests : ProgramTest
 {
-    private readonly TestData _data = new();
-    private readonly IServiceProvider _services;
-    private readonly MainWindowViewModel _vm;
-
-    public ReaderViewTests()
-    {
-        _services = Host.Build(_data);
-        _vm = _services.GetRequiredService<MainWindowViewModel>();
-    }
-
-    public void Dispose() => _data.Dispose();
-
     /// <summary>Five pages in two folders; page n is (20 + n) px wide and has its own grey.</summary>
     private static readonly (string, int)[] FivePages = { ("a/p1.png", 1), ("a/p2.png", 2), ("b/p3.png", 3), ("b/p4.png", 4), ("b/p5.png", 5) };
 

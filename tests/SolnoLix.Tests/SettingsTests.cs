@@ -12,19 +12,11 @@ using static SolnoLix.Tests.ViewTestHelpers;
 
 namespace SolnoLix.Tests;
 
-public class SettingsTests : IDisposable
+public class SettingsTests : ProgramTest
 {
-    private readonly TestData _data = new();
-    private readonly IServiceProvider _services;
     private readonly SettingsViewModel _settings;
 
-    public SettingsTests()
-    {
-        _services = Host.Build(_data);
-        _settings = _services.GetRequiredService<SettingsViewModel>();
-    }
-
-    public void Dispose() => _data.Dispose();
+    public SettingsTests() => _settings = _services.GetRequiredService<SettingsViewModel>();
 
     private void SelectLanguage(string code) =>
         _settings.LanguageIndex = _settings.Languages.ToList().FindIndex(l => l.Code == code);
@@ -51,7 +43,7 @@ public class SettingsTests : IDisposable
     [AvaloniaFact]
     public async Task The_language_switches_the_texts_and_reader_tabs_keep_their_titles()
     {
-        var main = _services.GetRequiredService<MainWindowViewModel>();
+        var main = _vm;
         await main.OpenComicAsync(_data.Fb2());
         main.NewTab();
 
@@ -81,7 +73,7 @@ public class SettingsTests : IDisposable
     public async Task The_drawer_shows_each_tab_and_the_comic_tab_changes_that_comic()
     {
         var window = ShowMainWindow(_services);
-        var main = _services.GetRequiredService<MainWindowViewModel>();
+        var main = _vm;
         await main.OpenComicAsync(_data.Cbz());
         var reader = main.ActiveTab!.Reader!;
         SelectLanguage("en");
