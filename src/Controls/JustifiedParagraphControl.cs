@@ -61,14 +61,21 @@ public sealed partial class JustifiedParagraphControl : Control
             return ft;
         }
 
-        // Words are runs of non-space characters; a word may join pieces of several styles.
+        // Words are runs of non-space characters; a word may join pieces of several styles. A line
+        // break in the text ("\n") starts a new line at the word after it.
         var words = new List<List<(string Chars, EpubInlineSpan Style)>>();
+        var breaks = new HashSet<int>();
         var gap = true;
         foreach (var span in inlines)
         {
             foreach (Match m in TokenRegex().Matches(span.Text))
             {
-                if (char.IsWhiteSpace(m.Value[0])) { gap = true; continue; }
+                if (char.IsWhiteSpace(m.Value[0]))
+                {
+                    if (m.Value.Contains('\n')) breaks.Add(words.Count);
+                    gap = true;
+                    continue;
+                }
                 if (gap || words.Count == 0) words.Add(new());
                 words[^1].Add((m.Value, span));
                 gap = false;
@@ -80,14 +87,18 @@ public sealed partial class JustifiedParagraphControl : Control
         _prefix = string.IsNullOrEmpty(prefix) ? null : Format(prefix, plain);
         var indent = _prefix?.WidthIncludingTrailingWhitespace ?? 0;
 
-        // Greedy line breaking; each line keeps its words with their measured pieces.
+        // Greedy line breaking; each line keeps its words with their measured pieces. A line ended
+        // by a line break is not stretched, like the last line.
         var text = new StringBuilder();
+        var brokenLines = new HashSet<int>();
         var lines = new List<List<(List<(FormattedText Ft, Typeface Face, string Chars, int Start)> Parts, double Width)>>();
         var line = new List<(List<(FormattedText, Typeface, string, int)>, double)>();
         double used = 0;
-        foreach (var word in words)
+        for (int wi = 0; wi < words.Count; wi++)
         {
-            if (text.Length > 0) text.Append(' ');
+            var word = words[wi];
+            bool breakBefore = breaks.Contains(wi);
+            if (text.Length > 0) text.Append(breakBefore ? '\n' : ' ');
             var parts = new List<(FormattedText, Typeface, string, int)>();
             double wordWidth = 0;
             foreach (var (chars, style) in word)
@@ -98,8 +109,9 @@ public sealed partial class JustifiedParagraphControl : Control
                 wordWidth += ft.WidthIncludingTrailingWhitespace;
             }
             var available = width - (lines.Count == 0 ? indent : 0);
-            if (line.Count > 0 && used + space + wordWidth > available)
+            if (line.Count > 0 && (breakBefore || used + space + wordWidth > available))
             {
+                if (breakBefore) brokenLines.Add(lines.Count);
                 lines.Add(line);
                 line = new();
                 used = 0;
@@ -116,7 +128,7 @@ public sealed partial class JustifiedParagraphControl : Control
             var lineWords = lines[li];
             double x = li == 0 ? indent : 0;
             double natural = lineWords.Sum(w => w.Width);
-            bool justify = lineWords.Count > 1 && (li < lines.Count - 1 || continuesOnNextPage);
+            bool justify = lineWords.Count > 1 && !brokenLines.Contains(li) && (li < lines.Count - 1 || continuesOnNextPage);
             double gapWidth = justify ? (width - x - natural) / (lineWords.Count - 1) : space;
             foreach (var (parts, wordWidth) in lineWords)
             {
@@ -145,6 +157,8 @@ public sealed partial class JustifiedParagraphControl : Control
 
     public override void Render(DrawingContext context)
     {
+        // The transparent fill makes the whole paragraph hit-testable, so a drag can start between words.
+        context.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size));
         if (HasSelection)
         {
             int from = Math.Min(_anchor, _caret), to = Math.Max(_anchor, _caret);

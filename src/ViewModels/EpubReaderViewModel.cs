@@ -532,6 +532,7 @@ public sealed partial class EpubReaderViewModel : ViewModelBase, IDisposable
     {
         var clamped = Math.Round(Math.Clamp(value, 480, 4000), 0);
         OnPropertyChanged(nameof(EffectiveColumnWidth));
+        OnPropertyChanged(nameof(ActivePanelWidth));
         if (!_suppressOptionSave) { _settings.EpubMaxWidth = clamped; _settingsRepo.Set("EpubMaxWidth", clamped); }
         if (IsPaginatedMode) RebuildPagination(keepRatio: true);
         else ContentUpdated?.Invoke();

@@ -248,8 +248,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
             else
             {
-                // Keeps a restored comic open by giving the command-line file its own tab.
-                if (ActiveTab?.IsReaderMode == true)
+                // Keeps a restored comic or book open by giving the command-line file its own tab.
+                if (ActiveTab?.IsAnyReaderMode == true)
                 {
                     NewTab();
                 }
@@ -271,6 +271,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (tab?.Reader != null)
         {
             tab.Reader.SetWindowVisualState(IsFullscreen, BarsHidden);
+            tab.Reader.ApplyReaderBackground();
             _ = tab.Reader.RenderCurrentPageAsync();
         }
         else if (tab?.EpubReader != null)

@@ -459,61 +459,11 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
         var ct = _renderCts.Token;
 
         int leftIdx = CurrentIndex;
-        int rightIdx = leftIdx;
-        int secondaryIdx = -1;
-
-        // Pairing follows page parity after the cover offset. rightIdx is the page drawn in the
-        // left slot and secondaryIdx is the page in the right slot. With the offset on, current
-        // page 3 or 4 gives adjusted 2 or 3, and both show the spread 3|4. Manga mode swaps it to
-        // 4|3.
-        if (ViewMode == ViewMode.Double)
-        {
-            if (IsPanoramic(leftIdx))
-            {
-                rightIdx = leftIdx;
-                secondaryIdx = -1;
-            }
-            else
-            {
-                int offset = _settings.DoubleCoverOffset ? 1 : 0;
-                int adjusted = leftIdx - offset;
-                // With the offset on, page 0 has adjusted -1 and is shown alone as a cover.
-                if (adjusted < 0)
-                {
-                    rightIdx = leftIdx;
-                    secondaryIdx = -1;
-                }
-                else
-                {
-                    bool leftIsEven = adjusted % 2 == 0;
-                    if (MangaMode)
-                    {
-                        rightIdx = leftIsEven ? leftIdx + 1 : leftIdx;
-                        secondaryIdx = leftIsEven ? leftIdx : leftIdx - 1;
-                    }
-                    else
-                    {
-                        rightIdx = leftIsEven ? leftIdx : leftIdx - 1;
-                        secondaryIdx = leftIsEven ? leftIdx + 1 : leftIdx;
-                    }
-
-                    // A panoramic partner is dropped so a wide page never shares the spread.
-                    if (secondaryIdx >= 0 && secondaryIdx < TotalPages && IsPanoramic(secondaryIdx))
-                        secondaryIdx = -1;
-                }
-            }
-
-            if (secondaryIdx >= TotalPages || secondaryIdx < 0)
-            {
-                secondaryIdx = -1;
-            }
-
-            // An index past the last page falls back to the current page.
-            if (rightIdx >= TotalPages)
-            {
-                rightIdx = leftIdx;
-            }
-        }
+        // rightIdx is the page drawn in the left slot and secondaryIdx is the page in the right
+        // slot. Manga mode puts the later page of the spread on the left.
+        int partner = SpreadPartner(leftIdx);
+        int rightIdx = partner < 0 ? leftIdx : MangaMode ? Math.Max(leftIdx, partner) : Math.Min(leftIdx, partner);
+        int secondaryIdx = partner < 0 ? -1 : MangaMode ? Math.Min(leftIdx, partner) : Math.Max(leftIdx, partner);
 
         SharedBitmap? leftBitmap = null;
         SharedBitmap? rightBitmap = null;
@@ -537,10 +487,17 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
             }
 
             // IsPanoramic returns false while a page's size is unknown, so the check is repeated
-            // once the partner has been loaded.
-            if (ViewMode == ViewMode.Double && rightBitmap != null && IsPanoramic(secondaryIdx))
+            // once both pages have been loaded, and the current page is then shown alone.
+            if (ViewMode == ViewMode.Double && rightBitmap != null && (IsPanoramic(rightIdx) || IsPanoramic(secondaryIdx)))
             {
-                rightBitmap.Release();
+                if (rightIdx == leftIdx)
+                    rightBitmap.Release();
+                else
+                {
+                    leftBitmap?.Release();
+                    leftBitmap = rightBitmap;
+                    rightIdx = leftIdx;
+                }
                 rightBitmap = null;
                 secondaryIdx = -1;
             }
@@ -554,14 +511,26 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
             // Precaching starts from the current index, not from the displayed pair.
             _cache.StartPrecache(leftIdx, _settings.PrecachePages, AutoLevels, AutoCrop);
 
-            if (leftIdx == 0 && leftBitmap != null)
-                TrySaveCover(leftBitmap);
+            if (leftIdx == 0 && (rightIdx == 0 ? leftBitmap : rightBitmap) is { } cover)
+                TrySaveCover(cover);
         }
         catch (OperationCanceledException)
         {
             leftBitmap?.Release();
             rightBitmap?.Release();
         }
+    }
+
+    // Pairing follows page parity after the cover offset: with the offset on, pages 2|3, 4|5 and
+    // so on share a spread and page 1 shows alone as a cover. A panoramic page never shares one.
+    // Returns the other page of index's spread, or -1 when index shows alone.
+    private int SpreadPartner(int index)
+    {
+        int adjusted = index - (_settings.DoubleCoverOffset ? 1 : 0);
+        if (ViewMode != ViewMode.Double || adjusted < 0 || IsPanoramic(index))
+            return -1;
+        int partner = adjusted % 2 == 0 ? index + 1 : index - 1;
+        return partner < TotalPages && !IsPanoramic(partner) ? partner : -1;
     }
 
     private bool IsPanoramic(int index)
@@ -689,17 +658,15 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
     {
         if (ViewMode == ViewMode.Webtoon)
             return;
-        // In double mode with a right page, CurrentIndex + 1 at the last index means the last page
-        // is already on screen, so the boundary event fires instead of moving.
-        if (TotalPages == 0 || CurrentIndex >= TotalPages - 1 || (ViewMode == ViewMode.Double && RightBitmap != null && CurrentIndex + 1 >= TotalPages - 1))
+        // Double mode moves past both pages of the spread on screen. Once the last page is on
+        // screen, the boundary event fires instead of moving.
+        int last = Math.Max(CurrentIndex, SpreadPartner(CurrentIndex));
+        if (TotalPages == 0 || last >= TotalPages - 1)
         {
             BoundaryReached?.Invoke(1);
             return;
         }
-        // Double mode moves two pages unless the current page is panoramic. The render re-pairs by
-        // parity wherever the step lands.
-        int step = ViewMode == ViewMode.Double && !IsPanoramic(CurrentIndex) ? 2 : 1;
-        GoToPage(CurrentIndex + step);
+        GoToPage(last + 1);
     }
 
     [RelayCommand]
@@ -707,13 +674,14 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
     {
         if (ViewMode == ViewMode.Webtoon)
             return;
-        if (CurrentIndex <= 0)
+        int partner = SpreadPartner(CurrentIndex);
+        int first = partner < 0 ? CurrentIndex : Math.Min(CurrentIndex, partner);
+        if (first <= 0)
         {
             BoundaryReached?.Invoke(-1);
             return;
         }
-        int step = ViewMode == ViewMode.Double && !IsPanoramic(CurrentIndex) ? 2 : 1;
-        GoToPage(CurrentIndex - step);
+        GoToPage(first - 1);
     }
 
     public void JumpToPageText(string text)
@@ -963,6 +931,8 @@ public void ApplyUpdatedComicImageSettings(ComicImageSettings updated, bool reRe
     if (reRenderPages)
     {
         _cache.InvalidateProcessedCache();
+        foreach (var page in WebtoonPages)
+            page.Reload(ComicImage);
         _ = RenderCurrentPageAsync();
     }
 }
@@ -1061,6 +1031,8 @@ public void ApplyUpdatedComicImageSettings(ComicImageSettings updated, bool reRe
         // Levels change the processed pixels, so cached processed pages are dropped before
         // re-rendering.
         _cache.InvalidateProcessedCache();
+        foreach (var page in WebtoonPages)
+            page.Reload(ComicImage);
         _ = RenderCurrentPageAsync();
     }
 
@@ -1121,6 +1093,8 @@ public void ApplyUpdatedComicImageSettings(ComicImageSettings updated, bool reRe
         ComicImage.AutoCrop = value;
         _libraryRepo.SaveImageSettings(ComicPath, ComicImage);
         _cache.InvalidateProcessedCache();
+        foreach (var page in WebtoonPages)
+            page.Reload(ComicImage);
         _ = RenderCurrentPageAsync();
     }
 

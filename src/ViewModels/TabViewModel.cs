@@ -66,9 +66,10 @@ public sealed partial class TabViewModel : ViewModelBase, IDisposable
     /// </summary>
     public void SetReader(ReaderViewModel reader)
     {
-        Reader?.Dispose();
-        // The EPUB reader saves its progress before it is disposed. Both mode flags are cleared
+        // Each old reader saves its progress before it is disposed. Both mode flags are cleared
         // before the new reader is set, so only one mode is true at a time.
+        Reader?.SaveProgressNow();
+        Reader?.Dispose();
         EpubReader?.SaveProgressNow();
         EpubReader?.Dispose();
         EpubReader = null;

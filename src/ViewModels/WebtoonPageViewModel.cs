@@ -10,8 +10,9 @@ namespace SolnoLix.ViewModels;
 public sealed partial class WebtoonPageViewModel : ViewModelBase
 {
     private readonly PageCacheManager _cache;
-    private readonly ComicImageSettings _filters;
+    private ComicImageSettings _filters;
     private bool _loading;
+    private bool _stale;
 
     [ObservableProperty] private Bitmap? _pageBitmap;
 
@@ -24,10 +25,21 @@ public sealed partial class WebtoonPageViewModel : ViewModelBase
         _filters = filters;
     }
 
+    /// <summary>
+    /// The page loads again with these effects when next in view; the bitmap on screen stays
+    /// until the new one replaces it.
+    /// </summary>
+    public void Reload(ComicImageSettings filters)
+    {
+        _filters = filters;
+        _stale = true;
+    }
+
     public void EnsureLoaded()
     {
-        if (PageBitmap is not null || _loading) return;
+        if ((PageBitmap is not null && !_stale) || _loading) return;
         _loading = true;
+        _stale = false;
         Task.Run(async () =>
         {
             SharedBitmap? shared = null;

@@ -386,7 +386,7 @@ namespace SolnoLix.Views
                         epub.IsOptionsOpen = false;
                     else if (_vm.IsFullscreen)
                         ToggleFullscreen();
-                    else if (_vm.IsReaderActive)
+                    else if (_vm.IsAnyReaderActive)
                         _vm.ReturnActiveTabToLibrary();
                     e.Handled = true;
                     break;

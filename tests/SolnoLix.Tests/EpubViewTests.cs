@@ -95,7 +95,7 @@ public class EpubViewTests : ProgramTest
     {
         var font = new FontFamily("Inter");
         var paragraph = new JustifiedParagraphControl(
-            new[] { new EpubInlineSpan("Alpha beta "), new EpubInlineSpan("gamma", Bold: true), new EpubInlineSpan(" delta epsilon") },
+            new[] { new EpubInlineSpan("Alpha beta\n"), new EpubInlineSpan("gamma", Bold: true), new EpubInlineSpan(" delta epsilon") },
             font, 20, 30, FontWeight.Normal, Brushes.Black, 600, new Thickness(0), null, false);
         var started = 0;
         paragraph.SelectionStarted += () => started++;
@@ -106,14 +106,22 @@ public class EpubViewTests : ProgramTest
         double Width(string s, FontWeight weight) =>
             new FormattedText(s, CultureInfo.CurrentCulture, FlowDirection.LeftToRight, new Typeface(font, FontStyle.Normal, weight), 20, null)
                 .WidthIncludingTrailingWhitespace;
-        var gammaEnd = Width("Alpha beta ", FontWeight.Normal) + Width("gamma", FontWeight.Bold);
+        var gammaEnd = origin + new Point(Width("gamma", FontWeight.Bold) - 1, 45);
 
+        // The line break ends the first line, so "gamma" starts the second.
         window.MouseDown(origin + new Point(1, 15), MouseButton.Left);
-        window.MouseMove(origin + new Point(gammaEnd - 1, 15));
-        window.MouseUp(origin + new Point(gammaEnd - 1, 15), MouseButton.Left);
+        window.MouseMove(gammaEnd);
+        window.MouseUp(gammaEnd, MouseButton.Left);
+        Assert.Equal("Alpha beta\ngamma", paragraph.SelectedText);
 
-        Assert.Equal(1, started);
-        Assert.Equal("Alpha beta gamma", paragraph.SelectedText);
+        // A press in the empty end of the first line selects from there: the line is hit over its
+        // whole width and is not stretched.
+        window.MouseDown(origin + new Point(500, 15), MouseButton.Left);
+        window.MouseMove(gammaEnd);
+        window.MouseUp(gammaEnd, MouseButton.Left);
+        Assert.Equal("\ngamma", paragraph.SelectedText);
+
+        Assert.Equal(2, started);
 
         paragraph.ClearSelection();
         Assert.False(paragraph.HasSelection);

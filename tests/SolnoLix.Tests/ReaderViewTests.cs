@@ -54,33 +54,47 @@ public class ReaderViewTests : ProgramTest
     }
 
     [AvaloniaFact]
-    public async Task Double_pages_pair_after_the_cover_and_swap_in_manga_order()
+    public async Task Double_mode_walks_every_page_once_in_both_orders()
     {
         var settings = _services.GetRequiredService<AppSettings>();
-        var reader = await Open();
+        // Page 3 is wide (50 px), so pages 2 and 3 show alone, and page 6 is left alone at the end.
+        Assert.True(await _vm.OpenComicAsync(_data.Cbz("wide.cbz", new[] { 1, 2, 30, 4, 5, 6 }.Select((n, i) => ($"p{i + 1}.png", n)))));
+        var reader = _vm.ActiveTab!.Reader!;
+        var boundary = 0;
+        reader.BoundaryReached += delta => boundary = delta;
         reader.SetViewModeCommand.Execute("Double");
 
-        reader.GoToPage(0);
-        await Until(() => reader.LeftBitmap?.Width == 21);
-        Assert.Equal((21, (int?)null), Shown(reader));
+        // Steps until the boundary is reached and lists the spreads shown on the way.
+        async Task<string> Walk(Action step)
+        {
+            boundary = 0;
+            var seen = new List<(int, int?)> { Shown(reader) };
+            for (step(); boundary == 0 && seen.Count < 8; step())
+            {
+                await Until(() => Shown(reader) != seen[^1]);
+                seen.Add(Shown(reader));
+            }
+            return string.Join(" ", seen.Select(s => s.Item2 is int right ? $"{s.Item1}|{right}" : $"{s.Item1}"));
+        }
 
-        reader.GoToPage(2);
-        await Until(() => reader.LeftBitmap?.Width == 22);
-        Assert.Equal((22, (int?)23), Shown(reader));
+        foreach (var (forward, backward) in new[] { ("21 22 50 24|25 26", "26 24|25 50 22 21"), ("21 22 50 25|24 26", "26 25|24 50 22 21") })
+        {
+            reader.FirstPage();
+            await Until(() => Shown(reader) == (21, null));
+            Assert.Equal(forward, await Walk(reader.NextPage));
+            Assert.Equal(1, boundary);
+            reader.LastPage();
+            await Until(() => Shown(reader) == (26, null));
+            Assert.Equal(backward, await Walk(reader.PrevPage));
+            Assert.Equal(-1, boundary);
+            reader.ToggleManga();
+        }
 
-        reader.ToggleManga();
-        await Until(() => reader.LeftBitmap?.Width == 23);
-        Assert.Equal((23, (int?)22), Shown(reader));
-
-        reader.ToggleManga();
         settings.DoubleCoverOffset = false;
         reader.GoToPage(0);
-        await Until(() => reader.RightBitmap?.Width == 22);
-        Assert.Equal((21, (int?)22), Shown(reader));
-
+        await Until(() => Shown(reader) == (21, 22));
         reader.NextPage();
-        await Until(() => reader.LeftBitmap?.Width == 23);
-        Assert.Equal((23, (int?)24), Shown(reader));
+        await Until(() => Shown(reader) == (50, null));
     }
 
     [AvaloniaFact]

@@ -25,8 +25,8 @@ public sealed class TestData : IDisposable
         return img.Encode(SKEncodedImageFormat.Png, 100).ToArray();
     }
 
-    /// <summary>Written out of order, so natural sorting must put p2 before p10.</summary>
-    public static readonly (string Name, int N)[] Pages = { ("p10.png", 10), ("p1.png", 1), ("p2.png", 2) };
+    /// <summary>Written out of order, so natural sorting must put p2 before p10; a macOS metadata entry is no page.</summary>
+    public static readonly (string Name, int N)[] Pages = { ("p10.png", 10), ("p1.png", 1), ("__MACOSX/._p1.png", 1), ("p2.png", 2) };
 
     public string At(string name) => System.IO.Path.Combine(Dir, name);
 
@@ -53,7 +53,10 @@ public sealed class TestData : IDisposable
     {
         var dir = Directory.CreateDirectory(At("folder")).FullName;
         foreach (var (entry, n) in Pages)
+        {
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.Combine(dir, entry))!);
             File.WriteAllBytes(System.IO.Path.Combine(dir, entry), Png(n));
+        }
         return dir;
     }
 

@@ -44,6 +44,7 @@ public sealed class FolderComicSource : IComicSource
         var files = Directory.EnumerateFiles(FilePath, "*.*", SearchOption.AllDirectories)
             .Where(ComicSourceHelpers.IsImageFile)
             .Select(full => (Full: full, Rel: ComicSourceHelpers.NormalizeRelativePath(Path.GetRelativePath(FilePath, full))))
+            .Where(x => !ComicSourceHelpers.IsMacOsMetadataPath(x.Rel))
             .OrderBy(x => x.Rel, NaturalSortComparer.Instance)
             .ToList();
 

@@ -64,7 +64,7 @@ public abstract class SharpCompressComicSource : IComicSource
 
         // Identify all image entries, sort them naturally.
         var imageEntries = archive.Entries
-            .Where(e => !e.IsDirectory && !string.IsNullOrEmpty(e.Key) && ComicSourceHelpers.IsImageFile(e.Key!))
+            .Where(e => !e.IsDirectory && !string.IsNullOrEmpty(e.Key) && ComicSourceHelpers.IsImageFile(e.Key!) && !ComicSourceHelpers.IsMacOsMetadataPath(e.Key!))
             .Select(e => (e, rel: ComicSourceHelpers.NormalizeRelativePath(e.Key!)))
             .OrderBy(x => x.rel, NaturalSortComparer.Instance)
             .ToList();

@@ -45,7 +45,7 @@ public sealed class ZipComicSource : IComicSource
         }
 
         var imageEntries = _archive.Entries
-            .Where(e => !string.IsNullOrEmpty(e.Name) && ComicSourceHelpers.IsImageFile(e.FullName))
+            .Where(e => !string.IsNullOrEmpty(e.Name) && ComicSourceHelpers.IsImageFile(e.FullName) && !ComicSourceHelpers.IsMacOsMetadataPath(e.FullName))
             .Select(e => (e, rel: ComicSourceHelpers.NormalizeRelativePath(e.FullName)))
             .OrderBy(x => x.rel, NaturalSortComparer.Instance)
             .ToList();
