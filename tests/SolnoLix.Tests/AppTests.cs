@@ -109,6 +109,14 @@ public class AppTests : ProgramTest
         Assert.Equal(new[] { first, second }, restarted.Tabs.Select(t => t.Reader?.ComicPath ?? t.EpubReader?.BookPath));
         Assert.Same(restarted.Tabs[0], restarted.ActiveTab);
         Assert.Equal(2, restarted.ActiveTab!.Reader!.CurrentIndex);
+
+        // A file given at start gets a tab of its own beside a restored book too.
+        restarted.SwitchRelativeTab(1);
+        restarted.SaveAllOnShutdown();
+        var third = _data.Markdown();
+        var withFile = Host.Build(_data).GetRequiredService<MainWindowViewModel>();
+        await withFile.InitializeSessionAsync(third);
+        Assert.Equal(new[] { first, second, third }, withFile.Tabs.Select(t => t.Reader?.ComicPath ?? t.EpubReader?.BookPath));
     }
 
     [Fact]

@@ -35,7 +35,7 @@ public class EpubViewTests : ProgramTest
     [AvaloniaFact]
     public async Task A_book_shows_its_first_chapter_and_steps_to_the_next()
     {
-        var (_, view, reader) = await Open();
+        var (window, view, reader) = await Open();
 
         Assert.Contains("It was a dark night.", Shown(view, "ScrollBlocksPanel"));
 
@@ -45,6 +45,10 @@ public class EpubViewTests : ProgramTest
         Assert.Equal(1, reader.CurrentChapterIndex);
         Assert.Contains("Morning came.", Shown(view, "ScrollBlocksPanel"));
         Assert.DoesNotContain("dark night", Shown(view, "ScrollBlocksPanel"));
+
+        // With nothing else open, Escape returns the tab to the library.
+        window.KeyPress(Key.Escape, RawInputModifiers.None, PhysicalKey.Escape, null);
+        Assert.False(_vm.ActiveTab!.IsAnyReaderMode);
     }
 
     [AvaloniaFact]

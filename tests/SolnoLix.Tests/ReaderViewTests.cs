@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using SolnoLix.Controls;
+using SolnoLix.Data;
 using SolnoLix.Models;
 using SolnoLix.ViewModels;
 using SolnoLix.Views;
@@ -117,6 +118,12 @@ public class ReaderViewTests : ProgramTest
         reader.PrevPage();
         Assert.False(_vm.IsAdjacentComicDialogOpen);
         Assert.Equal(0, reader.CurrentIndex);
+
+        // Moving on before the delayed save still keeps the page that was shown.
+        reader.GoToPage(2);
+        await _vm.OpenAdjacentComicAsync(1);
+        Assert.EndsWith("six.cbz", _vm.ActiveTab!.Reader!.ComicPath);
+        Assert.Equal(2, _services.GetRequiredService<LibraryRepository>().GetByPath(reader.ComicPath)!.CurrentPage);
     }
 
     [AvaloniaFact]
