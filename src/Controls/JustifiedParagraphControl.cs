@@ -157,7 +157,8 @@ public sealed partial class JustifiedParagraphControl : Control
 
     public override void Render(DrawingContext context)
     {
-        // The transparent fill makes the whole paragraph hit-testable, so a drag can start between words.
+        // The transparent fill makes the whole paragraph hit-testable, so a drag can start
+        // between words.
         context.FillRectangle(Brushes.Transparent, new Rect(Bounds.Size));
         if (HasSelection)
         {
