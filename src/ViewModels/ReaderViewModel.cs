@@ -533,6 +533,18 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
         return partner < TotalPages && !IsPanoramic(partner) ? partner : -1;
     }
 
+    /// <summary>
+    /// Drops the cached processed pages, has the webtoon pages load again with the current
+    /// effects, and re-renders.
+    /// </summary>
+    private void ReloadProcessedPages()
+    {
+        _cache.InvalidateProcessedCache();
+        foreach (var page in WebtoonPages)
+            page.Reload(ComicImage);
+        _ = RenderCurrentPageAsync();
+    }
+
     private bool IsPanoramic(int index)
     {
         if (!_cache.TryGetSize(index, out var dims) || dims.Height <= 0)
@@ -930,10 +942,7 @@ public void ApplyUpdatedComicImageSettings(ComicImageSettings updated, bool reRe
     ApplyReaderBackground();
     if (reRenderPages)
     {
-        _cache.InvalidateProcessedCache();
-        foreach (var page in WebtoonPages)
-            page.Reload(ComicImage);
-        _ = RenderCurrentPageAsync();
+        ReloadProcessedPages();
     }
 }
 
@@ -1030,10 +1039,7 @@ public void ApplyUpdatedComicImageSettings(ComicImageSettings updated, bool reRe
         _libraryRepo.SaveImageSettings(ComicPath, ComicImage);
         // Levels change the processed pixels, so cached processed pages are dropped before
         // re-rendering.
-        _cache.InvalidateProcessedCache();
-        foreach (var page in WebtoonPages)
-            page.Reload(ComicImage);
-        _ = RenderCurrentPageAsync();
+        ReloadProcessedPages();
     }
 
     partial void OnComicReaderBgColorChanged(Color value)
@@ -1092,10 +1098,7 @@ public void ApplyUpdatedComicImageSettings(ComicImageSettings updated, bool reRe
             return;
         ComicImage.AutoCrop = value;
         _libraryRepo.SaveImageSettings(ComicPath, ComicImage);
-        _cache.InvalidateProcessedCache();
-        foreach (var page in WebtoonPages)
-            page.Reload(ComicImage);
-        _ = RenderCurrentPageAsync();
+        ReloadProcessedPages();
     }
 
     partial void OnThumbSizeIndexChanged(int value)
