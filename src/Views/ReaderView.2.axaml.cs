@@ -29,6 +29,11 @@ public partial class ReaderView : UserControl
     private int _gripStartColumns;
     /// <summary>The page the webtoon list shows at its top, so scrolling to it is not repeated.</summary>
     private int _webtoonTopIndex = -1;
+    /// <summary>
+    /// The list offset that holds the page ScrollWebtoonTo went to at the top: it follows that page
+    /// while the pages above it load and grow, until the user scrolls; null when no page is held.
+    /// </summary>
+    private double? _webtoonHeldY;
 
     public ReaderView()
     {
@@ -39,6 +44,8 @@ public partial class ReaderView : UserControl
         ThumbsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel?)ViewBuilders.BuildWrapPanel(scope));
         ThumbsList.ItemTemplate = new FuncDataTemplate<ThumbnailItemViewModel>((_, _) => (Control)ViewBuilders.BuildThumbCard(scope)!);
         WebtoonList.ItemTemplate = new FuncDataTemplate<WebtoonPageViewModel>((_, _) => (Control)ViewBuilders.BuildWebtoonPage(scope)!);
+        // Posted, as the scroll viewer's extent is updated only after this layout pass.
+        WebtoonList.SizeChanged += (_, _) => Dispatcher.UIThread.Post(KeepWebtoonTop, DispatcherPriority.Loaded);
     }
 
     protected override void OnDataContextChanged(EventArgs e)
@@ -49,6 +56,7 @@ public partial class ReaderView : UserControl
         if (_vm != null) _vm.PropertyChanged += OnViewModelChanged;
         TryCancelProgressScrub();
         _webtoonTopIndex = -1;
+        _webtoonHeldY = null;
         if (_vm is { IsWebtoonMode: true }) ScrollWebtoonTo(_vm.CurrentIndex);
     }
 
@@ -73,13 +81,21 @@ public partial class ReaderView : UserControl
 
     private void ScrollWebtoonTo(int index)
     {
+        _webtoonTopIndex = index;
+        _webtoonHeldY = WebtoonScroll.Offset.Y;
         // Posted so the list has its containers and layout first.
-        Dispatcher.UIThread.Post(() =>
-        {
-            if (WebtoonList.ContainerFromIndex(index) is not Control page) return;
-            _webtoonTopIndex = index;
-            WebtoonScroll.Offset = new Vector(0, page.TranslatePoint(default, WebtoonList)?.Y ?? 0);
-        }, DispatcherPriority.Loaded);
+        Dispatcher.UIThread.Post(KeepWebtoonTop, DispatcherPriority.Loaded);
+    }
+
+    /// <summary>The list stops short of the held offset while the pages below it are still loading.</summary>
+    private bool HoldingWebtoonTop => _webtoonHeldY is { } y
+        && WebtoonScroll.Offset.Y == Math.Min(y, Math.Max(0, WebtoonScroll.Extent.Height - WebtoonScroll.Viewport.Height));
+
+    private void KeepWebtoonTop()
+    {
+        if (_webtoonHeldY == null || WebtoonList.ContainerFromIndex(_webtoonTopIndex) is not Control page) return;
+        _webtoonHeldY = page.TranslatePoint(default, WebtoonList)?.Y ?? 0;
+        WebtoonScroll.Offset = new Vector(0, _webtoonHeldY.Value);
     }
 
     private static bool InView(Control control, Rect viewport) =>
@@ -107,8 +123,8 @@ public partial class ReaderView : UserControl
     }
 
     /// <summary>
-    /// Loads the pages from the one in view onwards; the page under the top edge of the list becomes
-    /// the current page.
+    /// Loads the pages from the one in view onwards; once the user scrolls, the page under the top
+    /// edge of the list becomes the current page.
     /// </summary>
     private void WebtoonPage_ViewportChanged(object? sender, EffectiveViewportChangedEventArgs e)
     {
@@ -117,6 +133,8 @@ public partial class ReaderView : UserControl
         var viewport = e.EffectiveViewport;
         if (!InView(control, viewport)) return;
         vm.EnsureWebtoonRangeLoaded(page.Index);
+        if (HoldingWebtoonTop) return;
+        _webtoonHeldY = null;
         if (viewport.Y >= 0 && page.Index != vm.CurrentIndex)
         {
             _webtoonTopIndex = page.Index;

@@ -186,5 +186,14 @@ public class ReaderViewTests : ProgramTest
         Assert.Equal(28, reader.WebtoonPages[7].PageBitmap!.PixelSize.Width);
         Assert.Null(reader.WebtoonPages[5].PageBitmap);
         Assert.Null(reader.WebtoonPages[9].PageBitmap);
+
+        // Entered at the last page, the strip keeps it there while the pages above it load and grow.
+        reader.SetViewModeCommand.Execute("Single");
+        reader.LastPage();
+        ShowMainWindow(_services);
+        reader.SetViewModeCommand.Execute("Webtoon");
+        await Until(() => reader.WebtoonPages[10].PageBitmap != null && reader.WebtoonPages[11].PageBitmap != null);
+        Settle();
+        Assert.Equal(11, reader.CurrentIndex);
     }
 }
