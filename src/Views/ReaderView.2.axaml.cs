@@ -30,10 +30,10 @@ public partial class ReaderView : UserControl
     /// <summary>The page the webtoon list shows at its top, so scrolling to it is not repeated.</summary>
     private int _webtoonTopIndex = -1;
     /// <summary>
-    /// The list offset that holds the page ScrollWebtoonTo went to at the top: it follows that page
-    /// while the pages above it load and grow, until the user scrolls; null when no page is held.
+    /// The page that ScrollWebtoonTo went to is held at the top of the list while the pages around it
+    /// load and change size, until the user scrolls the list.
     /// </summary>
-    private double? _webtoonHeldY;
+    private bool _webtoonHeld;
 
     public ReaderView()
     {
@@ -46,6 +46,10 @@ public partial class ReaderView : UserControl
         WebtoonList.ItemTemplate = new FuncDataTemplate<WebtoonPageViewModel>((_, _) => (Control)ViewBuilders.BuildWebtoonPage(scope)!);
         // Posted, as the scroll viewer's extent is updated only after this layout pass.
         WebtoonList.SizeChanged += (_, _) => Dispatcher.UIThread.Post(KeepWebtoonTop, DispatcherPriority.Loaded);
+        // The user scrolls the list with the wheel, the scroll bar, touch or keys; each ends the hold.
+        WebtoonScroll.AddHandler(PointerWheelChangedEvent, ReleaseWebtoonTop, RoutingStrategies.Tunnel);
+        WebtoonScroll.AddHandler(PointerPressedEvent, ReleaseWebtoonTop, RoutingStrategies.Tunnel);
+        WebtoonScroll.AddHandler(KeyDownEvent, ReleaseWebtoonTop, RoutingStrategies.Tunnel);
     }
 
     protected override void OnDataContextChanged(EventArgs e)
@@ -56,7 +60,7 @@ public partial class ReaderView : UserControl
         if (_vm != null) _vm.PropertyChanged += OnViewModelChanged;
         TryCancelProgressScrub();
         _webtoonTopIndex = -1;
-        _webtoonHeldY = null;
+        _webtoonHeld = false;
         if (_vm is { IsWebtoonMode: true }) ScrollWebtoonTo(_vm.CurrentIndex);
     }
 
@@ -82,21 +86,18 @@ public partial class ReaderView : UserControl
     private void ScrollWebtoonTo(int index)
     {
         _webtoonTopIndex = index;
-        _webtoonHeldY = WebtoonScroll.Offset.Y;
+        _webtoonHeld = true;
         // Posted so the list has its containers and layout first.
         Dispatcher.UIThread.Post(KeepWebtoonTop, DispatcherPriority.Loaded);
     }
 
-    /// <summary>The list stops short of the held offset while the pages below it are still loading.</summary>
-    private bool HoldingWebtoonTop => _webtoonHeldY is { } y
-        && WebtoonScroll.Offset.Y == Math.Min(y, Math.Max(0, WebtoonScroll.Extent.Height - WebtoonScroll.Viewport.Height));
-
     private void KeepWebtoonTop()
     {
-        if (_webtoonHeldY == null || WebtoonList.ContainerFromIndex(_webtoonTopIndex) is not Control page) return;
-        _webtoonHeldY = page.TranslatePoint(default, WebtoonList)?.Y ?? 0;
-        WebtoonScroll.Offset = new Vector(0, _webtoonHeldY.Value);
+        if (!_webtoonHeld || WebtoonList.ContainerFromIndex(_webtoonTopIndex) is not Control page) return;
+        WebtoonScroll.Offset = new Vector(0, page.TranslatePoint(default, WebtoonList)?.Y ?? 0);
     }
+
+    private void ReleaseWebtoonTop(object? sender, RoutedEventArgs e) => _webtoonHeld = false;
 
     private static bool InView(Control control, Rect viewport) =>
         viewport.Width > 0 && viewport.Bottom > 0 && viewport.Y < control.Bounds.Height;
@@ -133,8 +134,7 @@ public partial class ReaderView : UserControl
         var viewport = e.EffectiveViewport;
         if (!InView(control, viewport)) return;
         vm.EnsureWebtoonRangeLoaded(page.Index);
-        if (HoldingWebtoonTop) return;
-        _webtoonHeldY = null;
+        if (_webtoonHeld) return;
         if (viewport.Y >= 0 && page.Index != vm.CurrentIndex)
         {
             _webtoonTopIndex = page.Index;

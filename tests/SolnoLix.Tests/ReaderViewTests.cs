@@ -1,4 +1,6 @@
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Microsoft.Extensions.DependencyInjection;
 using SolnoLix.Controls;
@@ -190,10 +192,14 @@ public class ReaderViewTests : ProgramTest
         // Entered at the last page, the strip keeps it there while the pages above it load and grow.
         reader.SetViewModeCommand.Execute("Single");
         reader.LastPage();
-        ShowMainWindow(_services);
+        var window = ShowMainWindow(_services);
         reader.SetViewModeCommand.Execute("Webtoon");
         await Until(() => reader.WebtoonPages[10].PageBitmap != null && reader.WebtoonPages[11].PageBitmap != null);
         Settle();
         Assert.Equal(11, reader.CurrentIndex);
+        // Once the user scrolls, the page under the top edge is the current one again.
+        window.MouseWheel(window.Find<ScrollViewer>(s => s.Name == "WebtoonScroll").CenterIn(window), new Vector(0, 1));
+        Settle();
+        Assert.Equal(10, reader.CurrentIndex);
     }
 }
