@@ -87,9 +87,10 @@ public sealed class AppDatabase
     {
         using var conn = CreateConnection();
         using var cmd = conn.CreateCommand();
-        // The TRUNCATE checkpoint empties the WAL file first, so VACUUM rewrites all the data into
-        // the main file.
-        cmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE); VACUUM;";
+        // The TRUNCATE checkpoint empties the WAL file first. In WAL mode VACUUM writes the
+        // rebuilt database into the WAL, so a second checkpoint moves it into the main file, which
+        // shrinks, and empties the WAL again.
+        cmd.CommandText = "PRAGMA wal_checkpoint(TRUNCATE); VACUUM; PRAGMA wal_checkpoint(TRUNCATE);";
         cmd.ExecuteNonQuery();
     }
 

@@ -21,9 +21,11 @@ public sealed class ImageProcessingService
     public SKBitmap ApplyAutoLevels(SKBitmap source)
     {
         var result = new SKBitmap(new SKImageInfo(source.Width, source.Height, SKColorType.Bgra8888, SKAlphaType.Unpremul));
-        // The pixel loops read bytes as B, G, R, A, so any other colour type is converted first.
-        // The result is always a new Bgra8888 Unpremul bitmap that the caller owns.
-        using var bgra = source.ColorType == SKColorType.Bgra8888 ? null : source.Copy(SKColorType.Bgra8888);
+        // The pixel loops read bytes as unpremultiplied B, G, R, A, so any other colour type, or
+        // premultiplied alpha, is converted first. The result is always a new Bgra8888 Unpremul
+        // bitmap that the caller owns.
+        using var bgra = source.ColorType == SKColorType.Bgra8888 && source.AlphaType != SKAlphaType.Premul ? null : new SKBitmap(result.Info);
+        if (bgra != null) source.PeekPixels()?.ReadPixels(bgra.PeekPixels());
         var work = bgra ?? source;
 
         var data = work.GetPixelSpan();

@@ -62,8 +62,9 @@ public sealed class PageCacheManager : IDisposable
             return cachedRaw;
 
         // The caches are checked again after the wait, because another call may have produced the
-        // page while this one was queued.
-        await _loadGate.WaitAsync(ct).ConfigureAwait(false);
+        // page while this one was queued. A gate that Dispose has already disposed gives null.
+        try { await _loadGate.WaitAsync(ct).ConfigureAwait(false); }
+        catch (ObjectDisposedException) { return null; }
         try
         {
             // Once the gate is held, cancellation returns null instead of throwing. WaitAsync
@@ -89,6 +90,9 @@ public sealed class PageCacheManager : IDisposable
                     // one more, held by this call.
                     _sizeCache[index] = (raw.Width, raw.Height);
                     raw.TryAddRef();
+                    // Dispose may have emptied the cache during the decode; the entry is then
+                    // taken out again so its bitmap is released with this call's reference.
+                    if (_disposed && _rawBitmaps.TryRemove(index, out var late)) late.Release();
                 }
             }
 
@@ -128,11 +132,13 @@ public sealed class PageCacheManager : IDisposable
                 }
                 // The cache keeps the constructor reference, and the caller gets this added one.
                 out_.TryAddRef();
+                if (_disposed && _processedBitmaps.TryRemove(index, out var lateOut)) lateOut.Release();
                 return out_;
             }
             finally { raw.Release(); }
         }
-        finally { _loadGate.Release(); }
+        // Dispose may have disposed the gate while this load held it.
+        finally { try { _loadGate.Release(); } catch (ObjectDisposedException) { } }
     }
 
     public async Task<ImageMetadataInfo?> GetPageInfoAsync(int index, CancellationToken ct = default)

@@ -24,6 +24,7 @@ public sealed partial class EpubReaderViewModel : ViewModelBase, IDisposable
     private readonly AppSettings _settings;
     private readonly LocalizationService _loc;
     private readonly Action _onSessionChanged;
+    private readonly System.ComponentModel.PropertyChangedEventHandler _onLanguageChanged;
     private IReadOnlyList<EpubContentBlock> _chapterBlocks = Array.Empty<EpubContentBlock>();
     /// <summary>
     /// The pages start with one empty page, so page index 0 is valid before the first pagination.
@@ -93,7 +94,8 @@ public sealed partial class EpubReaderViewModel : ViewModelBase, IDisposable
         LoadChapter(CurrentChapterIndex, goToLastPage: false);
 
         // The status text embeds localized words, so it is rebuilt when the language changes.
-        _loc.PropertyChanged += (_, _) => UpdateStatus();
+        _onLanguageChanged = (_, _) => UpdateStatus();
+        _loc.PropertyChanged += _onLanguageChanged;
     }
 
     // ---- Propiedades expuestas a la vista ----
@@ -675,6 +677,7 @@ public sealed partial class EpubReaderViewModel : ViewModelBase, IDisposable
     {
         if (_disposed) return;
         _disposed = true;
+        _loc.PropertyChanged -= _onLanguageChanged;
         _hudCts?.Cancel(); _hudCts?.Dispose();
         _saveDebounceCts?.Cancel(); _saveDebounceCts?.Dispose();
         // The view model owns the book and releases it here, so the book must not be used after

@@ -32,6 +32,8 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
     private readonly Action _onSessionChanged;
 
     private CancellationTokenSource? _renderCts;
+    /// <summary>Counts info lookups, so only the latest one sets the info text.</summary>
+    private int _infoVersion;
     private CancellationTokenSource? _saveDebounceCts;
     private CancellationTokenSource? _hudCts;
     private int _activeThumbLoads;
@@ -555,6 +557,7 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
 
     private async Task UpdateImageInfoAsync(int leftIdx, int rightIdx)
     {
+        int version = ++_infoVersion;
         var infoL = await _cache.GetPageInfoAsync(leftIdx);
         var infoR = rightIdx >= 0 ? await _cache.GetPageInfoAsync(rightIdx) : null;
 
@@ -574,7 +577,7 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
             text = $"{infoL.Width}×{infoL.Height} · {infoL.BitsPerPixel} bits · {infoL.Format}";
         }
 
-        Dispatcher.UIThread.Post(() => ImageInfoText = text);
+        Dispatcher.UIThread.Post(() => { if (version == _infoVersion) ImageInfoText = text; });
     }
 
     private void TrySaveCover(SharedBitmap shared)

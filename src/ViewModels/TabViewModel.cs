@@ -10,6 +10,7 @@ namespace SolnoLix.ViewModels;
 public sealed partial class TabViewModel : ViewModelBase, IDisposable
 {
     private readonly LocalizationService _loc;
+    private readonly System.ComponentModel.PropertyChangedEventHandler _onLanguageChanged;
     /// <summary>Whether this tab contains a reader (comic reading) or is a library.</summary>
     [ObservableProperty]
     private bool _isReaderMode;
@@ -51,7 +52,7 @@ public sealed partial class TabViewModel : ViewModelBase, IDisposable
         _toolTipText = loc["tabs.library"];
         // Language changes retitle every tab that shows the library; a reader tab keeps its
         // comic or book title.
-        _loc.PropertyChanged += (_, _) =>
+        _onLanguageChanged = (_, _) =>
         {
             if (!IsAnyReaderMode)
             {
@@ -59,6 +60,7 @@ public sealed partial class TabViewModel : ViewModelBase, IDisposable
                 ToolTipText = _loc["tabs.library"];
             }
         };
+        _loc.PropertyChanged += _onLanguageChanged;
     }
 
     /// <summary>
@@ -88,12 +90,13 @@ public sealed partial class TabViewModel : ViewModelBase, IDisposable
     /// </summary>
     public void SetEpubReader(EpubReaderViewModel epubReader)
     {
-        // The old comic reader saves its progress first, then both readers are released before the
-        // new one is stored.
+        // Each old reader saves its progress first, then both readers are released before the new
+        // one is stored.
         Reader?.SaveProgressNow();
         Reader?.Dispose();
         Reader = null;
         IsReaderMode = false;
+        EpubReader?.SaveProgressNow();
         EpubReader?.Dispose();
         EpubReader = epubReader;
         IsEpubMode = true;
@@ -123,11 +126,12 @@ public sealed partial class TabViewModel : ViewModelBase, IDisposable
     }
 
     /// <summary>
-    /// Only the readers are released and their progress saved; the mode flags and title are left as
-    /// they are.
+    /// Only the readers are released and their progress saved, and the tab stops following the
+    /// language; the mode flags and title are left as they are.
     /// </summary>
     public void Dispose()
     {
+        _loc.PropertyChanged -= _onLanguageChanged;
         Reader?.SaveProgressNow();
         Reader?.Dispose();
         Reader = null;

@@ -286,8 +286,8 @@ public partial class EpubReaderView : UserControl
             using var stream = new MemoryStream(resourceData);
             using var bitmap = new Bitmap(stream);
             size = bitmap.Size;
-            _imageSizeCache[imagePath] = size;
-            // A zero-sized bitmap is cached but reported as unusable.
+            // A zero-sized bitmap is cached as a failure and reported as unusable.
+            _imageSizeCache[imagePath] = size.Width > 0 && size.Height > 0 ? size : null;
             return size.Width > 0 && size.Height > 0;
         }
         catch

@@ -1,3 +1,5 @@
+using SkiaSharp;
+using SolnoLix.Services;
 using SolnoLix.Services.Epub;
 using SolnoLix.Services.Sources;
 using Xunit;
@@ -41,6 +43,38 @@ public class FormatTests : IDisposable
         // 200 x 300 points at 144 DPI.
         using var page = await source.DecodePageAsync(0);
         Assert.Equal((400, 600), (page!.Width, page.Height));
+    }
+
+    [Fact]
+    public async Task A_page_still_loading_when_its_source_or_cache_closes_ends_without_error()
+    {
+        var source = ComicSourceFactory.Open(_data.Pdf());
+        var render = source.DecodePageAsync(0);
+        source.Dispose();
+        (await render)?.Dispose();
+
+        using var open = ComicSourceFactory.Open(_data.Pdf());
+        var cache = new PageCacheManager(open, new ImageProcessingService());
+        var load = cache.GetPageBitmapAsync(0, autoLevels: false, autoCrop: false);
+        cache.Dispose();
+        (await load)?.Release();
+    }
+
+    [Fact]
+    public async Task A_cancelled_wait_for_a_solid_archive_page_leaves_the_page_to_other_callers()
+    {
+        // A large page of noise, so the archive's reader is still on its way to it.
+        using var noise = new SKBitmap(600, 600, isOpaque: true);
+        Random.Shared.NextBytes(noise.GetPixelSpan());
+        var path = _data.SevenZip(SKImage.FromBitmap(noise).Encode(SKEncodedImageFormat.Png, 100).ToArray());
+        Assert.True(path != null, "7-Zip (7zz or 7z) must be installed to make a CB7");
+        using var source = ComicSourceFactory.Open(path!);
+        Assert.True(source.IsSolidStream);
+
+        try { await source.GetPageBytesAsync(3, new CancellationToken(true)); }
+        catch (OperationCanceledException) { }
+
+        Assert.NotNull(await source.GetPageBytesAsync(3));
     }
 
     [Fact]

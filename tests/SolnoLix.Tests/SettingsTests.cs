@@ -67,6 +67,13 @@ public class SettingsTests : ProgramTest
         Assert.Null(thumbs.GetThumbnail("a.cbz", 0));
         Assert.StartsWith("3 thumbnails cleared", _settings.DatabaseStatusMessage);
         Assert.False(_settings.IsDatabaseBusy);
+
+        // Compacting purges the thumbnails of books not in the library and gives their room back.
+        for (int i = 0; i < 40; i++) thumbs.SaveThumbnail("gone.cbz", i, new byte[50_000]);
+        var db = _services.GetRequiredService<AppDatabase>();
+        var before = db.GetDatabaseSizeMb();
+        await _settings.CompactDatabaseCommand.ExecuteAsync(null);
+        Assert.True(db.GetDatabaseSizeMb() < before / 4, $"{db.GetDatabaseSizeMb()} MB after {before} MB");
     }
 
     [AvaloniaFact]

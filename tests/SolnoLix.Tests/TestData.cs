@@ -60,10 +60,11 @@ public sealed class TestData : IDisposable
         return dir;
     }
 
-    /// <summary>Made with Debian's 7-Zip (7zz, or p7zip's 7z); null where neither is installed.</summary>
-    public string? SevenZip()
+    /// <summary>Made with Debian's 7-Zip (7zz, or p7zip's 7z), with a last page p11.png if one is given; null where neither is installed.</summary>
+    public string? SevenZip(byte[]? lastPage = null)
     {
         var folder = Folder();
+        if (lastPage != null) File.WriteAllBytes(System.IO.Path.Combine(folder, "p11.png"), lastPage);
         var path = At("book.cb7");
         foreach (var tool in new[] { "7zz", "7z" })
         {

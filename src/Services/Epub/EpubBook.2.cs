@@ -127,7 +127,7 @@ public sealed partial class EpubBook : IDisposable
                     if (string.IsNullOrEmpty(id) || string.IsNullOrEmpty(href))
                         continue;
 
-                    var abs = ResolveRelativePath(opfPath, Uri.UnescapeDataString(href));
+                    var abs = ResolveRelativePath(opfPath, href);
                     manifest[id] = (abs, media, props);
 
                     var propList = props.Split(' ', StringSplitOptions.RemoveEmptyEntries);

@@ -349,15 +349,15 @@ public static partial class EpubHtmlParser
     private static string SanitizeHtmlToXml(string html)
     {
         html = DoctypeRegex().Replace(html, "");
-        // XML knows only its five predefined entities, so known HTML names become numeric
-        // character references. Any other name, including the predefined ones, becomes a single
-        // space so the second parse does not fail on it.
+        // XML knows only its five predefined entities, which are kept, so known HTML names become
+        // numeric character references. Any other name becomes a single space so the second parse
+        // does not fail on it.
         html = EntityRegex().Replace(html, match =>
         {
             var name = match.Groups[1].Value;
             return HtmlNamedEntities.TryGetValue(name, out var replacement)
                 ? replacement
-                : " ";
+                : name is "amp" or "lt" or "gt" or "quot" or "apos" ? match.Value : " ";
         });
         // HTML void tags are rewritten as self-closing so the XML reader does not wait for a
         // closing tag. Tags already ending in "/>" are kept as they are.
@@ -745,7 +745,7 @@ public static partial class EpubHtmlParser
     [System.Text.RegularExpressions.GeneratedRegex("<(script|style)\\b[^>]*>.*?</\\1>", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Singleline)]
     private static partial System.Text.RegularExpressions.Regex ScriptStyleRegex();
 
-    [System.Text.RegularExpressions.GeneratedRegex("</(?:p|div|h[1-6]|li|blockquote|br)\\s*>", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
+    [System.Text.RegularExpressions.GeneratedRegex("</(?:p|div|h[1-6]|li|blockquote|br)\\s*>|<br\\b[^>]*>", System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
     private static partial System.Text.RegularExpressions.Regex ParagraphSplitRegex();
 
     [System.Text.RegularExpressions.GeneratedRegex("<[^>]+>")]

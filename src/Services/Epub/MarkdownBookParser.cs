@@ -25,9 +25,9 @@ public static partial class MarkdownBookParser
         // '\r' left for the line regexes.
         text = text.Replace("\r\n", "\n").Replace('\r', '\n');
         string[] lines = text.Split('\n');
-        // A bare file name gives an empty folder, and ResolveLocalImage then returns null for
-        // every image.
-        string baseDir = Path.GetDirectoryName(filePath) ?? "";
+        // The full path gives a bare file name its folder too, so ResolveLocalImage finds its
+        // images.
+        string baseDir = Path.GetDirectoryName(Path.GetFullPath(filePath)) ?? "";
         string fallbackTitle = Path.GetFileNameWithoutExtension(filePath);
 
         string? docTitle = null;

@@ -83,7 +83,9 @@ public sealed class PdfComicSource : IComicSource
             return null;
 
         // Serialize renders defensively (the async wrapper hands work to a thread pool thread).
-        await _renderLock.WaitAsync(ct).ConfigureAwait(false);
+        // Dispose may dispose the lock at any moment, and a call that meets it then returns null.
+        try { await _renderLock.WaitAsync(ct).ConfigureAwait(false); }
+        catch (ObjectDisposedException) { return null; }
         try
         {
             // This is checked again after the wait, because disposal or cancellation may have
@@ -109,7 +111,8 @@ public sealed class PdfComicSource : IComicSource
         }
         finally
         {
-            _renderLock.Release();
+            try { _renderLock.Release(); }
+            catch (ObjectDisposedException) { }
         }
     }
 

@@ -34,6 +34,7 @@ public abstract class SharpCompressComicSource : IComicSource
     private readonly ConcurrentDictionary<int, TaskCompletionSource<byte[]?>> _solidWaiters = new();
     private readonly CancellationTokenSource _bgCts = new();
     private readonly Task? _bgTask;
+    private volatile bool _bgFinished;
     private readonly Dictionary<string, int> _relToIndex;
     private bool _disposed;
 
@@ -151,6 +152,8 @@ public abstract class SharpCompressComicSource : IComicSource
         }
         finally
         {
+            // The flag is set before the sweep, so a waiter registered after the sweep sees it.
+            _bgFinished = true;
             // Cancel any remaining waiters so they don't hang forever.
             foreach (var kvp in _solidWaiters)
             {
@@ -181,19 +184,20 @@ public abstract class SharpCompressComicSource : IComicSource
                 return cached;
 
             // Solid stream forward reader died without ever indexing this page.
-            if (_bgTask != null && _bgTask.IsCompleted)
+            if (_bgTask != null && _bgFinished)
                 return _solidCache.GetValueOrDefault(index);
 
-            using var reg = ct.Register(() => waiter.TrySetCanceled(ct));
-            return await waiter.Task.ConfigureAwait(false);
+            // A caller's token cancels only its own wait; the shared waiter stays for the others.
+            return await waiter.Task.WaitAsync(ct).ConfigureAwait(false);
         }
         else
         {
             // Non-solid path: random-access indexed seek.
             var entryKey = Pages[index].EntryKey;
             // The lock serializes entry reads and keeps Dispose from closing the archive during a
-            // read.
-            await _ioLock.WaitAsync(ct).ConfigureAwait(false);
+            // read. A call that meets the lock already disposed returns null.
+            try { await _ioLock.WaitAsync(ct).ConfigureAwait(false); }
+            catch (ObjectDisposedException) { return null; }
             try
             {
                 if (_disposed) return null;
@@ -206,7 +210,9 @@ public abstract class SharpCompressComicSource : IComicSource
             }
             finally
             {
-                _ioLock.Release();
+                // Dispose hands the lock to one waiting read just before disposing it.
+                try { _ioLock.Release(); }
+                catch (ObjectDisposedException) { }
             }
         }
     }

@@ -28,8 +28,10 @@ public sealed class ZipComicSource : IComicSource
     {
         FilePath = filePath;
         _stream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.Read);
-        // Because leaveOpen is false, disposing _archive also closes _stream.
-        _archive = new ZipArchive(_stream, ZipArchiveMode.Read, leaveOpen: false);
+        // Because leaveOpen is false, disposing _archive also closes _stream. A file that is no zip
+        // throws here, and the stream is closed before the error goes on.
+        try { _archive = new ZipArchive(_stream, ZipArchiveMode.Read, leaveOpen: false); }
+        catch { _stream.Dispose(); throw; }
 
         // Name is empty for directory entries. The first ComicInfo.xml in entry order is used,
         // whatever its folder, and a parse failure leaves Metadata null.
@@ -79,8 +81,10 @@ public sealed class ZipComicSource : IComicSource
 
         var entryKey = Pages[index].EntryKey;
         // ZipArchive reads all entries through one FileStream, so reads are serialized. The lock
-        // also keeps Dispose from closing the archive mid-read.
-        await _ioLock.WaitAsync(ct).ConfigureAwait(false);
+        // also keeps Dispose from closing the archive mid-read. A call that meets the lock already
+        // disposed returns null.
+        try { await _ioLock.WaitAsync(ct).ConfigureAwait(false); }
+        catch (ObjectDisposedException) { return null; }
         try
         {
             // This is checked again because Dispose may have run while this call waited.
@@ -100,7 +104,9 @@ public sealed class ZipComicSource : IComicSource
         }
         finally
         {
-            _ioLock.Release();
+            // Dispose hands the lock to one waiting read just before disposing it.
+            try { _ioLock.Release(); }
+            catch (ObjectDisposedException) { }
         }
     }
 
