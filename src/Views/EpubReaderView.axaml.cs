@@ -287,8 +287,9 @@ public partial class EpubReaderView : UserControl
             using var bitmap = new Bitmap(stream);
             size = bitmap.Size;
             // A zero-sized bitmap is cached as a failure and reported as unusable.
-            _imageSizeCache[imagePath] = size.Width > 0 && size.Height > 0 ? size : null;
-            return size.Width > 0 && size.Height > 0;
+            bool usable = size.Width > 0 && size.Height > 0;
+            _imageSizeCache[imagePath] = usable ? size : null;
+            return usable;
         }
         catch
         {
