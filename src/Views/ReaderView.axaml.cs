@@ -1,197 +1,269 @@
-namespace SolnoLix.Views;
-
-using System;
 using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
-using Avalonia.Data;
+using Avalonia.Controls.Templates;
 using Avalonia.Data.Core;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
-using Avalonia.Markup.Xaml.MarkupExtensions;
-using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
-using Avalonia.Media;
-using CompiledAvaloniaXaml;
+using Avalonia.Threading;
 using SolnoLix.ViewModels;
 
-public partial class ReaderView
+namespace SolnoLix.Views;
+
+/// <summary>
+/// The comic reader. One view serves every tab: it re-attaches to whichever ReaderViewModel becomes
+/// its DataContext.
+/// </summary>
+public partial class ReaderView : UserControl
 {
+    /// <summary>When set, Populate hands the view to it instead of loading the XAML itself.</summary>
+    public static Action<ReaderView>? XamlLoadCallback { get; set; }
+
+    private ReaderViewModel? _vm;
+    private bool _scrubbing;
+    private bool _gripDragging;
+    private double _gripStartX;
+    private double _gripStartWidth;
+    private int _gripStartColumns;
+    /// <summary>The page the webtoon list shows at its top, so scrolling to it is not repeated.</summary>
+    private int _webtoonTopIndex = -1;
     /// <summary>
-    /// When XamlLoadCallback is set it replaces AvaloniaXamlLoader entirely; the return keeps the
-    /// view from being loaded twice.
+    /// The page that ScrollWebtoonTo went to is held at the top of the list while the pages around it
+    /// load and change size, until the user scrolls the list.
     /// </summary>
-    static void Populate(ReaderView view)
+    private bool _webtoonHeld;
+
+    public ReaderView()
     {
-        if (XamlLoadCallback is { } callback)
+        Populate(this);
+        InitializeComponent(loadXaml: false);
+        var scope = new RootScope(this);
+        ChaptersList.ItemTemplate = new FuncDataTemplate<ChapterItemViewModel>((_, _) => (Control)ViewBuilders.BuildToolbarButton(scope)!);
+        ThumbsList.ItemsPanel = new FuncTemplate<Panel?>(() => (Panel?)ViewBuilders.BuildWrapPanel(scope));
+        ThumbsList.ItemTemplate = new FuncDataTemplate<ThumbnailItemViewModel>((_, _) => (Control)ViewBuilders.BuildThumbCard(scope)!);
+        WebtoonList.ItemTemplate = new FuncDataTemplate<WebtoonPageViewModel>((_, _) => (Control)ViewBuilders.BuildWebtoonPage(scope)!);
+        // Posted, as the scroll viewer's extent is updated only after this layout pass.
+        WebtoonList.SizeChanged += (_, _) => Dispatcher.UIThread.Post(KeepWebtoonTop, DispatcherPriority.Loaded);
+        // The user scrolls the list with the wheel, the scroll bar, touch or keys; each ends the hold.
+        WebtoonScroll.AddHandler(PointerWheelChangedEvent, ReleaseWebtoonTop, RoutingStrategies.Tunnel);
+        WebtoonScroll.AddHandler(PointerPressedEvent, ReleaseWebtoonTop, RoutingStrategies.Tunnel);
+        WebtoonScroll.AddHandler(KeyDownEvent, ReleaseWebtoonTop, RoutingStrategies.Tunnel);
+    }
+
+    protected override void OnDataContextChanged(EventArgs e)
+    {
+        base.OnDataContextChanged(e);
+        if (_vm != null) _vm.PropertyChanged -= OnViewModelChanged;
+        _vm = DataContext as ReaderViewModel;
+        if (_vm != null) _vm.PropertyChanged += OnViewModelChanged;
+        TryCancelProgressScrub();
+        _webtoonTopIndex = -1;
+        _webtoonHeld = false;
+        if (_vm is { IsWebtoonMode: true }) ScrollWebtoonTo(_vm.CurrentIndex);
+    }
+
+    /// <summary>
+    /// A new page starts at its top-left. In webtoon mode every jump that did not come from scrolling
+    /// the list (thumbnails, chapters, the progress bar, the page box, Home/End) scrolls it there.
+    /// </summary>
+    private void OnViewModelChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (_vm == null) return;
+        if (e.PropertyName == nameof(ReaderViewModel.CurrentIndex))
         {
-            callback(view);
+            PageScroll.Offset = default;
+            if (_vm.IsWebtoonMode && _vm.CurrentIndex != _webtoonTopIndex)
+                ScrollWebtoonTo(_vm.CurrentIndex);
+        }
+        else if (e.PropertyName == nameof(ReaderViewModel.IsWebtoonMode) && _vm.IsWebtoonMode)
+        {
+            ScrollWebtoonTo(_vm.CurrentIndex);
+        }
+    }
+
+    private void ScrollWebtoonTo(int index)
+    {
+        _webtoonTopIndex = index;
+        _webtoonHeld = true;
+        // Posted so the list has its containers and layout first.
+        Dispatcher.UIThread.Post(KeepWebtoonTop, DispatcherPriority.Loaded);
+    }
+
+    private void KeepWebtoonTop()
+    {
+        if (!_webtoonHeld || WebtoonList.ContainerFromIndex(_webtoonTopIndex) is not Control page) return;
+        WebtoonScroll.Offset = new Vector(0, page.TranslatePoint(default, WebtoonList)?.Y ?? 0);
+    }
+
+    private void ReleaseWebtoonTop(object? sender, RoutedEventArgs e) => _webtoonHeld = false;
+
+    private static bool InView(Control control, Rect viewport) =>
+        viewport.Width > 0 && viewport.Bottom > 0 && viewport.Y < control.Bounds.Height;
+
+    private void ChapterBtn_Click(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { DataContext: ChapterItemViewModel chapter })
+            _vm?.GoToPage(chapter.FirstIndex);
+    }
+
+    private void Thumb_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is Control { DataContext: ThumbnailItemViewModel thumb } && e.GetCurrentPoint(this).Properties.IsLeftButtonPressed)
+        {
+            _vm?.GoToPage(thumb.Index);
+            e.Handled = true;
+        }
+    }
+
+    private void Thumb_ViewportChanged(object? sender, EffectiveViewportChangedEventArgs e)
+    {
+        if (sender is Control { DataContext: ThumbnailItemViewModel thumb } card && InView(card, e.EffectiveViewport))
+            thumb.EnsureLoaded();
+    }
+
+    /// <summary>
+    /// Loads the pages from the one in view onwards; once the user scrolls, the page under the top
+    /// edge of the list becomes the current page.
+    /// </summary>
+    private void WebtoonPage_ViewportChanged(object? sender, EffectiveViewportChangedEventArgs e)
+    {
+        if (_vm is not { IsWebtoonMode: true } vm || sender is not Control { DataContext: WebtoonPageViewModel page } control)
             return;
+        var viewport = e.EffectiveViewport;
+        if (!InView(control, viewport)) return;
+        vm.EnsureWebtoonRangeLoaded(page.Index);
+        if (_webtoonHeld) return;
+        if (viewport.Y >= 0 && page.Index != vm.CurrentIndex)
+        {
+            _webtoonTopIndex = page.Index;
+            vm.GoToPage(page.Index);
         }
-        AvaloniaXamlLoader.Load(view);
     }
 
-    sealed class ViewBuilders
+    /// <summary>Cancels a drag on the progress bar; true when one was under way.</summary>
+    public bool TryCancelProgressScrub()
     {
-        /// <summary>
-        /// Returns null when the scope is null or has no root object provider. Every builder
-        /// dereferences the result, so the scope must supply the ReaderView as root.
-        /// </summary>
-        static ReaderView? GetRootView(IServiceProvider? scope)
-        {
-            if (scope?.GetService(typeof(IRootObjectProvider)) is IRootObjectProvider provider)
-                return (ReaderView)provider.RootObject;
-            return null;
-        }
-
-        static IBinding CreateBinding(IPropertyInfo property) =>
-            new CompiledBindingExtension(new CompiledBindingPathBuilder(1)
-                .Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                .Build());
-
-        /// <summary>
-        /// Unlike CreateBinding, which reads the item's own DataContext, this walks up to the
-        /// nearest UserControl and reads its DataContext as a ReaderViewModel. It resolves only
-        /// once the item sits under such a control.
-        /// </summary>
-        static IBinding CreateViewModelBinding(IPropertyInfo property) =>
-            new CompiledBindingExtension(new CompiledBindingPathBuilder(1)
-                .Ancestor(typeof(UserControl), 0)
-                .Property(StyledElement.DataContextProperty, PropertyInfoAccessorFactory.CreateAvaloniaPropertyAccessor)
-                .TypeCast<ReaderViewModel>()
-                .Property(property, PropertyInfoAccessorFactory.CreateInpcPropertyAccessor)
-                .Build());
-
-        /// <summary>
-        /// A dynamic resource follows theme switches; the brush is looked up again when the
-        /// resource changes.
-        /// </summary>
-        static IBinding CreateResourceBinding(string key) => new DynamicResourceExtension(key);
-
-        public static object? BuildToolbarButton(IServiceProvider scope)
-        {
-            var root = GetRootView(scope);
-
-            var button = new Button();
-            ((ISupportInitialize)button).BeginInit();
-            button.Classes.Add("tb-icon");
-            StyledElementExtensions.BindClass(button, "active", CreateBinding(XamlIlHelpers.ChapterIsActiveInfo()), null);
-            button.HorizontalAlignment = HorizontalAlignment.Stretch;
-            button.HorizontalContentAlignment = HorizontalAlignment.Left;
-            // With handledEventsToo false, a click already handled by a descendant does not reach
-            // ChapterBtn_Click.
-            button.AddHandler(Button.ClickEvent, new EventHandler<RoutedEventArgs>(root!.ChapterBtn_Click), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
-            // Button.Content
-            button.Bind(ContentControl.ContentProperty, CreateBinding(XamlIlHelpers.ChapterDisplayNameInfo()));
-            ((ISupportInitialize)button).EndInit();
-            return button;
-        }
-
-        public static object? BuildWrapPanel(IServiceProvider scope)
-        {
-            var panel = new WrapPanel();
-            ((ISupportInitialize)panel).BeginInit();
-            // WrapPanel.Orientation
-            panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
-            ((ISupportInitialize)panel).EndInit();
-            return panel;
-        }
-
-        public static object? BuildThumbCard(IServiceProvider scope)
-        {
-            var root = GetRootView(scope);
-
-            var card = new Border();
-            ((ISupportInitialize)card).BeginInit();
-            card.Classes.Add("thumb-card");
-            StyledElementExtensions.BindClass(card, "active", CreateBinding(XamlIlHelpers.ThumbnailIsActiveInfo()), null);
-            card.Margin = new Thickness(4, 4, 4, 4);
-            card.CornerRadius = new CornerRadius(6, 6, 6, 6);
-            card.Padding = new Thickness(3, 3, 3, 3);
-            card.Cursor = new Cursor(StandardCursorType.Hand);
-            // Border.Background
-            card.Bind(Border.BackgroundProperty, CreateResourceBinding("BgSecondaryBrush"));
-            card.BorderThickness = new Thickness(2, 2, 2, 2);
-            card.AddHandler(InputElement.PointerPressedEvent, new EventHandler<PointerPressedEventArgs>(root!.Thumb_PointerPressed), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
-            // EffectiveViewportChanged fires as each card's visible area changes while the strip
-            // scrolls or resizes.
-            card.EffectiveViewportChanged += root.Thumb_ViewportChanged;
-
-            // Border.Child
-            var stack = new StackPanel();
-            ((ISupportInitialize)stack).BeginInit();
-            card.Child = stack;
-            stack.Spacing = 3;
-
-            // StackPanel.Children
-            var imageHost = new Border();
-            ((ISupportInitialize)imageHost).BeginInit();
-            stack.Children.Add(imageHost);
-            // Thumbnail size comes from the view model, not the page item, so all cards share one
-            // size.
-            imageHost.Bind(Layoutable.WidthProperty, CreateViewModelBinding(XamlIlHelpers.ThumbWidthInfo()));
-            imageHost.Bind(Layoutable.HeightProperty, CreateViewModelBinding(XamlIlHelpers.ThumbHeightInfo()));
-            imageHost.CornerRadius = new CornerRadius(4, 4, 4, 4);
-            // Keeps the image from drawing outside the host.
-            imageHost.ClipToBounds = true;
-            // Border.Background
-            imageHost.Bind(Border.BackgroundProperty, CreateResourceBinding("BgPrimaryBrush"));
-
-            // Border.Child
-            var image = new Image();
-            ((ISupportInitialize)image).BeginInit();
-            imageHost.Child = image;
-            // Image.Source
-            image.Bind(Image.SourceProperty, CreateBinding(XamlIlHelpers.ThumbnailBitmapInfo()));
-            image.Stretch = Stretch.Uniform;
-            ((ISupportInitialize)image).EndInit();
-            ((ISupportInitialize)imageHost).EndInit();
-
-            var label = new TextBlock();
-            ((ISupportInitialize)label).BeginInit();
-            stack.Children.Add(label);
-            // TextBlock.Text
-            label.Bind(TextBlock.TextProperty, CreateBinding(XamlIlHelpers.ThumbnailDisplayNumberInfo()));
-            label.FontSize = 11;
-            label.HorizontalAlignment = HorizontalAlignment.Center;
-            // TextBlock.Foreground
-            label.Bind(TextBlock.ForegroundProperty, CreateResourceBinding("TextSecondaryBrush"));
-            ((ISupportInitialize)label).EndInit();
-
-            ((ISupportInitialize)stack).EndInit();
-            ((ISupportInitialize)card).EndInit();
-            return card;
-        }
-
-        public static object? BuildWebtoonPage(IServiceProvider scope)
-        {
-            var root = GetRootView(scope);
-
-            var page = new Border();
-            ((ISupportInitialize)page).BeginInit();
-            // Keeps a page whose bitmap is still null at least 400 tall, so unloaded pages don't
-            // collapse to zero height in the vertical list.
-            page.MinHeight = 400;
-            page.HorizontalAlignment = HorizontalAlignment.Stretch;
-            page.Margin = new Thickness(0, 0, 0, 4);
-            page.EffectiveViewportChanged += root!.WebtoonPage_ViewportChanged;
-
-            // Border.Child
-            var image = new Image();
-            ((ISupportInitialize)image).BeginInit();
-            page.Child = image;
-            // Image.Source
-            image.Bind(Image.SourceProperty, CreateBinding(XamlIlHelpers.PageBitmapInfo()));
-            image.HorizontalAlignment = HorizontalAlignment.Center;
-            image.Stretch = Stretch.Uniform;
-            // On a viewport wider than 1100, the uniformly scaled image stops growing and stays
-            // centred in the stretched page.
-            image.MaxWidth = 1100;
-            ((ISupportInitialize)image).EndInit();
-
-            ((ISupportInitialize)page).EndInit();
-            return page;
-        }
+        if (!_scrubbing) return false;
+        _scrubbing = false;
+        ProgressPreview.IsVisible = false;
+        return true;
     }
+
+    private double RatioAt(PointerEventArgs e) =>
+        ProgressTrack.Bounds.Width > 0 ? Math.Clamp(e.GetPosition(ProgressTrack).X / ProgressTrack.Bounds.Width, 0, 1) : 0;
+
+    private void Progress_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (_vm is not { TotalPages: > 1 } || !e.GetCurrentPoint(ProgressTrack).Properties.IsLeftButtonPressed) return;
+        _scrubbing = true;
+        e.Pointer.Capture(ProgressTrack);
+        ShowProgressPreview(e);
+        e.Handled = true;
+    }
+
+    private void Progress_PointerMoved(object? sender, PointerEventArgs e)
+    {
+        if (_scrubbing) ShowProgressPreview(e);
+    }
+
+    private void Progress_PointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        if (!TryCancelProgressScrub()) return;
+        e.Pointer.Capture(null);
+        _vm?.SetProgressRatio(RatioAt(e));
+    }
+
+    private void Progress_PointerCaptureLost(object? sender, PointerCaptureLostEventArgs e) => TryCancelProgressScrub();
+
+    /// <summary>Shows the page, and its chapter where there are several, that a release would open.</summary>
+    private void ShowProgressPreview(PointerEventArgs e)
+    {
+        if (_vm == null) return;
+        var page = (int)Math.Round(RatioAt(e) * (_vm.TotalPages - 1));
+        var chapter = _vm.GetChapterNameForPage(page);
+        ProgressPreviewText.Text = $"{page + 1} / {_vm.TotalPages}" + (chapter == null ? "" : " · " + chapter);
+        var track = ProgressTrack.TranslatePoint(default, this) ?? default;
+        Canvas.SetLeft(ProgressPreview, Math.Max(0, e.GetPosition(this).X - ProgressPreview.Bounds.Width / 2));
+        Canvas.SetTop(ProgressPreview, track.Y - 34);
+        ProgressPreview.IsVisible = true;
+    }
+
+    private void ThumbGrip_PointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (_vm == null || !e.GetCurrentPoint(ThumbGrip).Properties.IsLeftButtonPressed) return;
+        _gripDragging = true;
+        _gripStartX = e.GetPosition(this).X;
+        _gripStartWidth = _vm.ThumbPanelWidth;
+        _gripStartColumns = _vm.ThumbColumns;
+        e.Pointer.Capture(ThumbGrip);
+        e.Handled = true;
+    }
+
+    private void ThumbGrip_PointerMoved(object? sender, PointerEventArgs e)
+    {
+        if (_gripDragging) _vm?.PreviewThumbResize(_gripStartWidth + e.GetPosition(this).X - _gripStartX);
+    }
+
+    private void ThumbGrip_PointerReleased(object? sender, PointerReleasedEventArgs e)
+    {
+        if (!_gripDragging) return;
+        _gripDragging = false;
+        e.Pointer.Capture(null);
+        var delta = e.GetPosition(this).X - _gripStartX;
+        _vm?.CommitThumbResize(_gripStartWidth + delta, _gripStartColumns, delta);
+    }
+
+    private void Page_PointerMoved(object? sender, PointerEventArgs e) => PageControl.MagnifierCenter = e.GetPosition(PageControl);
+
+    /// <summary>A click on the page takes the keys back from the panels' inputs.</summary>
+    private void Page_PointerPressed(object? sender, PointerPressedEventArgs e) => Focus();
+
+    private void Page_PointerExited(object? sender, PointerEventArgs e) => PageControl.MagnifierCenter = null;
+
+    private void PageBox_KeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || _vm == null) return;
+        _vm.JumpToPageText(PageBox.Text ?? "");
+        // Focus leaves the box so the arrow keys turn pages again.
+        Focus();
+        e.Handled = true;
+    }
+
+    /// <summary>The scope the ViewBuilders read the view from.</summary>
+    private sealed class RootScope(ReaderView view) : IServiceProvider, IRootObjectProvider
+    {
+        public object RootObject => view;
+        public object IntermediateRootObject => view;
+        public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
+    }
+}
+
+/// <summary>
+/// The property accessors of the ViewBuilders' compiled bindings, each named as the view-model
+/// property it reads.
+/// </summary>
+internal static class XamlIlHelpers
+{
+    private static IPropertyInfo Info<T>(string name, Type type, Func<T, object?> get) =>
+        new ClrPropertyInfo(name, o => get((T)o), null, type);
+
+    private static readonly IPropertyInfo ChapterIsActive = Info<ChapterItemViewModel>(nameof(ChapterItemViewModel.IsActive), typeof(bool), c => c.IsActive);
+    private static readonly IPropertyInfo ChapterDisplayName = Info<ChapterItemViewModel>(nameof(ChapterItemViewModel.DisplayName), typeof(string), c => c.DisplayName);
+    private static readonly IPropertyInfo ThumbnailIsActive = Info<ThumbnailItemViewModel>(nameof(ThumbnailItemViewModel.IsActive), typeof(bool), t => t.IsActive);
+    private static readonly IPropertyInfo ThumbnailBitmap = Info<ThumbnailItemViewModel>(nameof(ThumbnailItemViewModel.ThumbnailBitmap), typeof(Avalonia.Media.Imaging.Bitmap), t => t.ThumbnailBitmap);
+    private static readonly IPropertyInfo ThumbnailDisplayNumber = Info<ThumbnailItemViewModel>(nameof(ThumbnailItemViewModel.DisplayNumber), typeof(int), t => t.DisplayNumber);
+    private static readonly IPropertyInfo ThumbWidth = Info<ReaderViewModel>(nameof(ReaderViewModel.ThumbWidth), typeof(int), r => r.ThumbWidth);
+    private static readonly IPropertyInfo ThumbHeight = Info<ReaderViewModel>(nameof(ReaderViewModel.ThumbHeight), typeof(int), r => r.ThumbHeight);
+    private static readonly IPropertyInfo PageBitmap = Info<WebtoonPageViewModel>(nameof(WebtoonPageViewModel.PageBitmap), typeof(Avalonia.Media.Imaging.Bitmap), p => p.PageBitmap);
+
+    public static IPropertyInfo ChapterIsActiveInfo() => ChapterIsActive;
+    public static IPropertyInfo ChapterDisplayNameInfo() => ChapterDisplayName;
+    public static IPropertyInfo ThumbnailIsActiveInfo() => ThumbnailIsActive;
+    public static IPropertyInfo ThumbnailBitmapInfo() => ThumbnailBitmap;
+    public static IPropertyInfo ThumbnailDisplayNumberInfo() => ThumbnailDisplayNumber;
+    public static IPropertyInfo ThumbWidthInfo() => ThumbWidth;
+    public static IPropertyInfo ThumbHeightInfo() => ThumbHeight;
+    public static IPropertyInfo PageBitmapInfo() => PageBitmap;
 }
