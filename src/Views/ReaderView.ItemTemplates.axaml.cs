@@ -1,7 +1,6 @@
 namespace SolnoLix.Views;
 
 using System;
-using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Data;
@@ -13,7 +12,6 @@ using Avalonia.Markup.Xaml;
 using Avalonia.Markup.Xaml.MarkupExtensions;
 using Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindings;
 using Avalonia.Media;
-using CompiledAvaloniaXaml;
 using SolnoLix.ViewModels;
 
 public partial class ReaderView
@@ -74,27 +72,27 @@ public partial class ReaderView
             var root = GetRootView(scope);
 
             var button = new Button();
-            ((ISupportInitialize)button).BeginInit();
+            button.BeginInit();
             button.Classes.Add("tb-icon");
-            StyledElementExtensions.BindClass(button, "active", CreateBinding(XamlIlHelpers.ChapterIsActiveInfo()), null);
+            StyledElementExtensions.BindClass(button, "active", CreateBinding(ReaderBindingProperties.ChapterIsActiveInfo()), null);
             button.HorizontalAlignment = HorizontalAlignment.Stretch;
             button.HorizontalContentAlignment = HorizontalAlignment.Left;
             // With handledEventsToo false, a click already handled by a descendant does not reach
             // ChapterBtn_Click.
             button.AddHandler(Button.ClickEvent, new EventHandler<RoutedEventArgs>(root!.ChapterBtn_Click), RoutingStrategies.Direct | RoutingStrategies.Bubble, false);
             // Button.Content
-            button.Bind(ContentControl.ContentProperty, CreateBinding(XamlIlHelpers.ChapterDisplayNameInfo()));
-            ((ISupportInitialize)button).EndInit();
+            button.Bind(ContentControl.ContentProperty, CreateBinding(ReaderBindingProperties.ChapterDisplayNameInfo()));
+            button.EndInit();
             return button;
         }
 
         public static object? BuildWrapPanel(IServiceProvider scope)
         {
             var panel = new WrapPanel();
-            ((ISupportInitialize)panel).BeginInit();
+            panel.BeginInit();
             // WrapPanel.Orientation
             panel.SetValue(WrapPanel.OrientationProperty, Orientation.Horizontal, BindingPriority.Template);
-            ((ISupportInitialize)panel).EndInit();
+            panel.EndInit();
             return panel;
         }
 
@@ -103,9 +101,9 @@ public partial class ReaderView
             var root = GetRootView(scope);
 
             var card = new Border();
-            ((ISupportInitialize)card).BeginInit();
+            card.BeginInit();
             card.Classes.Add("thumb-card");
-            StyledElementExtensions.BindClass(card, "active", CreateBinding(XamlIlHelpers.ThumbnailIsActiveInfo()), null);
+            StyledElementExtensions.BindClass(card, "active", CreateBinding(ReaderBindingProperties.ThumbnailIsActiveInfo()), null);
             card.Margin = new Thickness(4, 4, 4, 4);
             card.CornerRadius = new CornerRadius(6, 6, 6, 6);
             card.Padding = new Thickness(3, 3, 3, 3);
@@ -120,18 +118,18 @@ public partial class ReaderView
 
             // Border.Child
             var stack = new StackPanel();
-            ((ISupportInitialize)stack).BeginInit();
+            stack.BeginInit();
             card.Child = stack;
             stack.Spacing = 3;
 
             // StackPanel.Children
             var imageHost = new Border();
-            ((ISupportInitialize)imageHost).BeginInit();
+            imageHost.BeginInit();
             stack.Children.Add(imageHost);
             // Thumbnail size comes from the view model, not the page item, so all cards share one
             // size.
-            imageHost.Bind(Layoutable.WidthProperty, CreateViewModelBinding(XamlIlHelpers.ThumbWidthInfo()));
-            imageHost.Bind(Layoutable.HeightProperty, CreateViewModelBinding(XamlIlHelpers.ThumbHeightInfo()));
+            imageHost.Bind(Layoutable.WidthProperty, CreateViewModelBinding(ReaderBindingProperties.ThumbWidthInfo()));
+            imageHost.Bind(Layoutable.HeightProperty, CreateViewModelBinding(ReaderBindingProperties.ThumbHeightInfo()));
             imageHost.CornerRadius = new CornerRadius(4, 4, 4, 4);
             // Keeps the image from drawing outside the host.
             imageHost.ClipToBounds = true;
@@ -140,27 +138,27 @@ public partial class ReaderView
 
             // Border.Child
             var image = new Image();
-            ((ISupportInitialize)image).BeginInit();
+            image.BeginInit();
             imageHost.Child = image;
             // Image.Source
-            image.Bind(Image.SourceProperty, CreateBinding(XamlIlHelpers.ThumbnailBitmapInfo()));
+            image.Bind(Image.SourceProperty, CreateBinding(ReaderBindingProperties.ThumbnailBitmapInfo()));
             image.Stretch = Stretch.Uniform;
-            ((ISupportInitialize)image).EndInit();
-            ((ISupportInitialize)imageHost).EndInit();
+            image.EndInit();
+            imageHost.EndInit();
 
             var label = new TextBlock();
-            ((ISupportInitialize)label).BeginInit();
+            label.BeginInit();
             stack.Children.Add(label);
             // TextBlock.Text
-            label.Bind(TextBlock.TextProperty, CreateBinding(XamlIlHelpers.ThumbnailDisplayNumberInfo()));
+            label.Bind(TextBlock.TextProperty, CreateBinding(ReaderBindingProperties.ThumbnailDisplayNumberInfo()));
             label.FontSize = 11;
             label.HorizontalAlignment = HorizontalAlignment.Center;
             // TextBlock.Foreground
             label.Bind(TextBlock.ForegroundProperty, CreateResourceBinding("TextSecondaryBrush"));
-            ((ISupportInitialize)label).EndInit();
+            label.EndInit();
 
-            ((ISupportInitialize)stack).EndInit();
-            ((ISupportInitialize)card).EndInit();
+            stack.EndInit();
+            card.EndInit();
             return card;
         }
 
@@ -169,7 +167,7 @@ public partial class ReaderView
             var root = GetRootView(scope);
 
             var page = new Border();
-            ((ISupportInitialize)page).BeginInit();
+            page.BeginInit();
             // Keeps a page whose bitmap is still null at least 400 tall, so unloaded pages don't
             // collapse to zero height in the vertical list.
             page.MinHeight = 400;
@@ -179,18 +177,18 @@ public partial class ReaderView
 
             // Border.Child
             var image = new Image();
-            ((ISupportInitialize)image).BeginInit();
+            image.BeginInit();
             page.Child = image;
             // Image.Source
-            image.Bind(Image.SourceProperty, CreateBinding(XamlIlHelpers.PageBitmapInfo()));
+            image.Bind(Image.SourceProperty, CreateBinding(ReaderBindingProperties.PageBitmapInfo()));
             image.HorizontalAlignment = HorizontalAlignment.Center;
             image.Stretch = Stretch.Uniform;
             // On a viewport wider than 1100, the uniformly scaled image stops growing and stays
             // centred in the stretched page.
             image.MaxWidth = 1100;
-            ((ISupportInitialize)image).EndInit();
+            image.EndInit();
 
-            ((ISupportInitialize)page).EndInit();
+            page.EndInit();
             return page;
         }
     }

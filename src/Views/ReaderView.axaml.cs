@@ -244,7 +244,7 @@ public partial class ReaderView : UserControl
 /// The property accessors of the ViewBuilders' compiled bindings, each named as the view-model
 /// property it reads.
 /// </summary>
-internal static class XamlIlHelpers
+internal static class ReaderBindingProperties
 {
     private static IPropertyInfo Info<T>(string name, Type type, Func<T, object?> get) =>
         new ClrPropertyInfo(name, o => get((T)o), null, type);
