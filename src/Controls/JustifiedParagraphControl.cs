@@ -18,7 +18,7 @@ namespace SolnoLix.Controls;
 public sealed partial class JustifiedParagraphControl : Control
 {
     private static readonly IBrush SelectionBrush = new SolidColorBrush(Color.FromArgb(0x66, 0x4A, 0x90, 0xE2));
-    private static readonly FontFamily CodeFamily = new("Cascadia Code, Consolas, Courier New, monospace");
+    private static readonly FontFamily CodeFamily = EpubFontService.MonoFallback;
 
     /// <summary>One styled piece of a word, placed on a line; Start indexes the paragraph's text.</summary>
     private sealed record Piece(FormattedText Text, Typeface Face, string Chars, int Start, int Line, double X);

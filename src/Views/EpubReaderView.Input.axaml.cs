@@ -24,9 +24,9 @@ public partial class EpubReaderView : UserControl
         InitializeComponent();
         // The bars in fullscreen hide a moment after the pointer leaves their edge.
         _topHideTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1200) };
-        _topHideTimer.Tick += HideTimerShowTick;
+        _topHideTimer.Tick += TopHideTimer_Tick;
         _bottomHideTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1200) };
-        _bottomHideTimer.Tick += HideTimerHideTick;
+        _bottomHideTimer.Tick += BottomHideTimer_Tick;
         DataContextChanged += OnDataContextChanged;
         // SelectableTextBlock and JustifiedParagraphControl handle the press, so the tap zones
         // listen to handled events too.
@@ -38,12 +38,12 @@ public partial class EpubReaderView : UserControl
         FontCombo.ItemTemplate = new FuncDataTemplate<EpubFontChoice>((_, _) => (Control)TextBlockBuilders.BuildPlainTextBlock(null!));
     }
 
-    private void HideTimerShowTick(object? sender, EventArgs e)
+    private void TopHideTimer_Tick(object? sender, EventArgs e)
     {
         OnHideTimerTick(true);
     }
 
-    private void HideTimerHideTick(object? sender, EventArgs e)
+    private void BottomHideTimer_Tick(object? sender, EventArgs e)
     {
         OnHideTimerTick(false);
     }
@@ -221,7 +221,7 @@ public partial class EpubReaderView : UserControl
         e.Handled = true;
     }
 
-    private void NightBtn_Click(object? sender, global::Avalonia.Interactivity.RoutedEventArgs e)
+    private void NightBtn_Click(object? sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         // Outside a MainWindow the toggle does nothing.
         if (this.FindAncestorOfType<MainWindow>()?.DataContext is MainWindowViewModel main)

@@ -27,7 +27,6 @@ public partial class EpubReaderView : UserControl
     private readonly Avalonia.Threading.DispatcherTimer _topHideTimer;
     private readonly Avalonia.Threading.DispatcherTimer _bottomHideTimer;
     private readonly Dictionary<string, Size?> _imageSizeCache = new();
-    private static System.Action<object>? deferredAction;
 
     private void AttachVm(EpubReaderViewModel? vm)
     {
@@ -368,7 +367,7 @@ public partial class EpubReaderView : UserControl
                 run.FontWeight = span.Bold ? FontWeight.Bold : baseWeight;
                 if (span.Italic) run.FontStyle = FontStyle.Italic;
                 if (span.Underline) run.TextDecorations = TextDecorations.Underline;
-                if (span.Code) run.FontFamily = new FontFamily("Cascadia Code, Consolas, Courier New, monospace");
+                if (span.Code) run.FontFamily = EpubFontService.MonoFallback;
                 inlines.Add(run);
             }
         }
@@ -586,7 +585,7 @@ public partial class EpubReaderView : UserControl
             if (span.Underline)
                 run.TextDecorations = TextDecorations.Underline;
             if (span.Code)
-                run.FontFamily = new FontFamily("Cascadia Code, Consolas, Courier New, monospace");
+                run.FontFamily = EpubFontService.MonoFallback;
             inlines.Add(run);
         }
 
