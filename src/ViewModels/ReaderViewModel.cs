@@ -460,22 +460,20 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
         _renderCts = new CancellationTokenSource();
         var ct = _renderCts.Token;
 
-        int leftIdx = CurrentIndex;
-        // rightIdx is the page drawn in the left slot and secondaryIdx is the page in the right
-        // slot. Manga mode puts the later page of the spread on the left.
-        int partner = SpreadPartner(leftIdx);
-        int rightIdx = partner < 0 ? leftIdx : MangaMode ? Math.Max(leftIdx, partner) : Math.Min(leftIdx, partner);
-        int secondaryIdx = partner < 0 ? -1 : MangaMode ? Math.Min(leftIdx, partner) : Math.Max(leftIdx, partner);
+        int currentIdx = CurrentIndex;
+        // Manga mode puts the later page of the spread in the left slot.
+        int partner = SpreadPartner(currentIdx);
+        int leftSlotIdx = partner < 0 ? currentIdx : MangaMode ? Math.Max(currentIdx, partner) : Math.Min(currentIdx, partner);
+        int rightSlotIdx = partner < 0 ? -1 : MangaMode ? Math.Min(currentIdx, partner) : Math.Max(currentIdx, partner);
 
         SharedBitmap? leftBitmap = null;
         SharedBitmap? rightBitmap = null;
         try
         {
-            // The left slot takes rightIdx, not leftIdx, as set by the pairing above.
-            leftBitmap = await _cache.GetPageBitmapAsync(rightIdx, AutoLevels, AutoCrop, ct);
+            leftBitmap = await _cache.GetPageBitmapAsync(leftSlotIdx, AutoLevels, AutoCrop, ct);
 
-            if (secondaryIdx >= 0)
-                rightBitmap = await _cache.GetPageBitmapAsync(secondaryIdx, AutoLevels, AutoCrop, ct);
+            if (rightSlotIdx >= 0)
+                rightBitmap = await _cache.GetPageBitmapAsync(rightSlotIdx, AutoLevels, AutoCrop, ct);
             else
                 rightBitmap = null;
 
@@ -490,18 +488,18 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
 
             // IsPanoramic returns false while a page's size is unknown, so the check is repeated
             // once both pages have been loaded, and the current page is then shown alone.
-            if (ViewMode == ViewMode.Double && rightBitmap != null && (IsPanoramic(rightIdx) || IsPanoramic(secondaryIdx)))
+            if (ViewMode == ViewMode.Double && rightBitmap != null && (IsPanoramic(leftSlotIdx) || IsPanoramic(rightSlotIdx)))
             {
-                if (rightIdx == leftIdx)
+                if (leftSlotIdx == currentIdx)
                     rightBitmap.Release();
                 else
                 {
                     leftBitmap?.Release();
                     leftBitmap = rightBitmap;
-                    rightIdx = leftIdx;
+                    leftSlotIdx = currentIdx;
                 }
                 rightBitmap = null;
-                secondaryIdx = -1;
+                rightSlotIdx = -1;
             }
 
             // Assigning hands ownership to the property, and the change hooks release the bitmap
@@ -509,11 +507,11 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
             LeftBitmap = leftBitmap;
             RightBitmap = rightBitmap;
 
-            _ = UpdateImageInfoAsync(rightIdx, secondaryIdx);
+            _ = UpdateImageInfoAsync(leftSlotIdx, rightSlotIdx);
             // Precaching starts from the current index, not from the displayed pair.
-            _cache.StartPrecache(leftIdx, _settings.PrecachePages, AutoLevels, AutoCrop);
+            _cache.StartPrecache(currentIdx, _settings.PrecachePages, AutoLevels, AutoCrop);
 
-            if (leftIdx == 0 && (rightIdx == 0 ? leftBitmap : rightBitmap) is { } cover)
+            if (currentIdx == 0 && (leftSlotIdx == 0 ? leftBitmap : rightBitmap) is { } cover)
                 TrySaveCover(cover);
         }
         catch (OperationCanceledException)
@@ -931,23 +929,23 @@ public sealed partial class ReaderViewModel : ViewModelBase, IDisposable
         ShowHud(_loc[key]);
     }
 
-public void ApplyUpdatedComicImageSettings(ComicImageSettings updated, bool reRenderPages)
-{
-    ComicImage = updated;
-    _suppressEffectsSync = true;
-    Brightness = updated.Brightness;
-    Contrast = updated.Contrast;
-    Sharp = updated.Sharp;
-    AutoLevels = updated.AutoLevels;
-    AutoCrop = updated.AutoCrop;
-    SyncEffectsBackgroundFields();
-    _suppressEffectsSync = false;
-    ApplyReaderBackground();
-    if (reRenderPages)
+    public void ApplyUpdatedComicImageSettings(ComicImageSettings updated, bool reRenderPages)
     {
-        ReloadProcessedPages();
+        ComicImage = updated;
+        _suppressEffectsSync = true;
+        Brightness = updated.Brightness;
+        Contrast = updated.Contrast;
+        Sharp = updated.Sharp;
+        AutoLevels = updated.AutoLevels;
+        AutoCrop = updated.AutoCrop;
+        SyncEffectsBackgroundFields();
+        _suppressEffectsSync = false;
+        ApplyReaderBackground();
+        if (reRenderPages)
+        {
+            ReloadProcessedPages();
+        }
     }
-}
 
     /// <summary>
     /// Each page change restarts a 500 ms timer, so rapid flips write progress once. The save then
