@@ -120,20 +120,20 @@ public sealed class PageCacheManager : IDisposable
                 // from it.
                 if (autoCrop) { var cropped = _imgProc.ApplyAutoCrop(work); levels?.Dispose(); work = cropped; }
                 else if (levels is null) work = src.Copy();
-                var out_ = new SharedBitmap(work);
+                var processed = new SharedBitmap(work);
                 // Same lost-race handling as for raw bitmaps: the losing result is released and
                 // the winner is returned.
-                if (!_processedBitmaps.TryAdd(index, out_))
+                if (!_processedBitmaps.TryAdd(index, processed))
                 {
-                    out_.Release();
+                    processed.Release();
                     if (_processedBitmaps.TryGetValue(index, out var existing) && existing.TryAddRef())
                         return existing;
                     return null;
                 }
                 // The cache keeps the constructor reference, and the caller gets this added one.
-                out_.TryAddRef();
+                processed.TryAddRef();
                 if (_disposed && _processedBitmaps.TryRemove(index, out var lateOut)) lateOut.Release();
-                return out_;
+                return processed;
             }
             finally { raw.Release(); }
         }

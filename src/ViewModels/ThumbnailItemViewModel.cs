@@ -86,13 +86,13 @@ public sealed partial class ThumbnailItemViewModel : ViewModelBase
                 using var resized = _imgProc.CreateThumbnail(raw, 310, 438);
                 using var img = SKImage.FromBitmap(resized);
                 using var encoded = img.Encode(SKEncodedImageFormat.Jpeg, 80);
-                var pngBytes = encoded.ToArray();
+                var jpegBytes = encoded.ToArray();
 
                 if (useDiskCache)
-                    _thumbCache.SaveThumbnail(_source.FilePath, Index, pngBytes);
+                    _thumbCache.SaveThumbnail(_source.FilePath, Index, jpegBytes);
 
-                using var ms2 = new MemoryStream(pngBytes);
-                var avBmp = new Bitmap(ms2);
+                using var jpegStream = new MemoryStream(jpegBytes);
+                var avBmp = new Bitmap(jpegStream);
                 Dispatcher.UIThread.Post(() => ThumbnailBitmap = avBmp);
             }
             catch { }

@@ -366,8 +366,8 @@ namespace SolnoLix.Views
                     // the magnifier, help, settings, effects, thumbnails and e-book options. After
                     // those it leaves fullscreen, and last it returns to the library. The key is
                     // always marked handled.
-                    var progressOverlay = this.FindDescendantOfType<ReaderView>();
-                    if (progressOverlay?.TryCancelProgressScrub() == true)
+                    var readerView = this.FindDescendantOfType<ReaderView>();
+                    if (readerView?.TryCancelProgressScrub() == true)
                     {
                         e.Handled = true;
                         break;
