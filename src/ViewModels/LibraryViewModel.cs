@@ -68,7 +68,7 @@ public sealed partial class LibraryCardViewModel : ViewModelBase
         {
             // Decoding to 600 pixels wide limits memory per card; bytes that fail to decode leave
             // no cover.
-            try { using var ms = new MemoryStream(entry.CoverBytes); CoverImage = Bitmap.DecodeToWidth(ms, 600, BitmapInterpolationMode.HighQuality); }
+            try { using var ms = new MemoryStream(blob); CoverImage = Bitmap.DecodeToWidth(ms, 600, BitmapInterpolationMode.HighQuality); }
             catch { CoverImage = null; }
         }
 
