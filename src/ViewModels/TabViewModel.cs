@@ -68,12 +68,9 @@ public sealed partial class TabViewModel : ViewModelBase, IDisposable
     /// </summary>
     public void SetReader(ReaderViewModel reader)
     {
-        // Each old reader saves its progress before it is disposed. Both mode flags are cleared
-        // before the new reader is set, so only one mode is true at a time.
-        Reader?.SaveProgressNow();
-        Reader?.Dispose();
-        EpubReader?.SaveProgressNow();
-        EpubReader?.Dispose();
+        // Both mode flags are cleared before the new reader is set, so only one mode is true at a
+        // time.
+        SaveAndDisposeReaders();
         EpubReader = null;
         IsEpubMode = false;
         Reader = reader;
@@ -90,14 +87,10 @@ public sealed partial class TabViewModel : ViewModelBase, IDisposable
     /// </summary>
     public void SetEpubReader(EpubReaderViewModel epubReader)
     {
-        // Each old reader saves its progress first, then both readers are released before the new
-        // one is stored.
-        Reader?.SaveProgressNow();
-        Reader?.Dispose();
+        // Both readers are released before the new one is stored.
+        SaveAndDisposeReaders();
         Reader = null;
         IsReaderMode = false;
-        EpubReader?.SaveProgressNow();
-        EpubReader?.Dispose();
         EpubReader = epubReader;
         IsEpubMode = true;
         Title = epubReader.BookTitle;
@@ -110,14 +103,9 @@ public sealed partial class TabViewModel : ViewModelBase, IDisposable
     /// </summary>
     public void ResetToLibrary()
     {
-        // Each reader saves its progress before it is disposed, so saving never runs on a disposed
-        // reader.
-        Reader?.SaveProgressNow();
-        Reader?.Dispose();
+        SaveAndDisposeReaders();
         Reader = null;
         IsReaderMode = false;
-        EpubReader?.SaveProgressNow();
-        EpubReader?.Dispose();
         EpubReader = null;
         IsEpubMode = false;
         Title = _loc["tabs.library"];
@@ -132,11 +120,20 @@ public sealed partial class TabViewModel : ViewModelBase, IDisposable
     public void Dispose()
     {
         _loc.PropertyChanged -= _onLanguageChanged;
+        SaveAndDisposeReaders();
+        Reader = null;
+        EpubReader = null;
+    }
+
+    /// <summary>
+    /// Each reader saves its progress before it is disposed, so saving never runs on a disposed
+    /// reader.
+    /// </summary>
+    private void SaveAndDisposeReaders()
+    {
         Reader?.SaveProgressNow();
         Reader?.Dispose();
-        Reader = null;
         EpubReader?.SaveProgressNow();
         EpubReader?.Dispose();
-        EpubReader = null;
     }
 }
